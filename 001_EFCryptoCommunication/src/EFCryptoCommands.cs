@@ -2,7 +2,7 @@ using EFCryptoAPDUCommunictionObjects;
 using System;
 using System.IO.Ports;
 using Newtonsoft.Json;
-using EFCryptoAPDUObjects;
+using static EFCryptoCommunication.EFCryptoAPDUObjects;
 using EFUtilities;
 using System.Collections;
 using System.Text;
@@ -676,9 +676,9 @@ namespace EFCryptoCommunication
                     sm_crt.strSertUzkl = Convert.ToBase64String(decoded.LaData);
                 }
 
-                // The same request-style markers and fixed name scheme as the CSR export are used
-                // here, but with the .crt extension.
-                sm_crt.strSertUzkl = "-----BEGIN CERTIFICATE REQUEST-----" + Environment.NewLine + sm_crt.strSertUzkl + Environment.NewLine + "-----END CERTIFICATE REQUEST-----";
+                // The same fixed name scheme as the CSR export is used here, with certificate
+                // markers and the .crt extension.
+                sm_crt.strSertUzkl = "-----BEGIN CERTIFICATE-----" + Environment.NewLine + sm_crt.strSertUzkl + Environment.NewLine + "-----END CERTIFICATE-----";
                 path += "\\cash_register_security_module_certificate.crt";
                 System.IO.File.WriteAllText(path, sm_crt.strSertUzkl);
 
@@ -1555,9 +1555,8 @@ namespace EFCryptoCommunication
                 if (decoded.LaData != null)
                 {
                     // The reply layout is: info block (256), signature (256), short signature
-                    // (16), code (16), date-time (4+2), Liko_KV_sk (4), Liko_Z_sk (2), Liko_NF_sk
-                    // (4), and SM_CRT_ID (20). Liko_Z_sk is 2 bytes here, but it is 4 in the other
-                    // replies.
+                    // (16), code (16), date-time (4+2), Liko_KV_sk (4), Liko_Z_sk (4), Liko_NF_sk
+                    // (4), and SM_CRT_ID (20).
                     for (int i = 0; i < 256; i++)
                     {
                         Obj.documentInfoBlockCrypto[i] = decoded.LaData[Position + i];
@@ -1584,9 +1583,8 @@ namespace EFCryptoCommunication
                     Obj.Liko_KV_sk = EFUtilities.EFUtilities.ReverseBytes(BitConverter.ToUInt32(decoded.LaData, Position));
                     Position += 4;
 
-                    // This field is read as a 16-bit value, so the offset advances by 2, not 4.
-                    Obj.Liko_Z_sk = EFUtilities.EFUtilities.ReverseBytes(BitConverter.ToUInt16(decoded.LaData, Position));
-                    Position += 2;
+                    Obj.Liko_Z_sk = EFUtilities.EFUtilities.ReverseBytes(BitConverter.ToUInt32(decoded.LaData, Position));
+                    Position += 4;
 
 
 
@@ -1779,9 +1777,9 @@ namespace EFCryptoCommunication
                 EFCryptoDB.EFCryptoDBLib.efCryptoCOMSettings = EFCryptoDB.EFCryptoDBLib.EFCryptoCOMSettingsDBRead();
 
                 EFCryptoCommunicationLib.cryptoSerialPort.ReadTimeout = EFCryptoDB.EFCryptoDBLib.efCryptoCOMSettings.EFCryptoCOMTimeout;
-                // The port name is built as "COM" plus the stored number. For example, a stored 3
-                // gives COM3.
-                EFCryptoCommunicationLib.cryptoSerialPort.PortName = "COM" + EFCryptoDB.EFCryptoDBLib.efCryptoCOMSettings.EFCryptoCOMPort.ToString();
+                // The port name is built from the stored number. For example, a stored 3
+                // gives COM3 (/dev/ttyS2 on Unix).
+                EFCryptoCommunicationLib.cryptoSerialPort.PortName = EFCryptoSerialPort.PortNameOf(EFCryptoDB.EFCryptoDBLib.efCryptoCOMSettings.EFCryptoCOMPort);
                 EFCryptoCommunicationLib.cryptoSerialPort.BaudRate = EFCryptoDB.EFCryptoDBLib.efCryptoCOMSettings.EFCryptoCOMBaudRate;
 
                 EFCryptoCommunicationLib.cryptoSerialPort = EFCryptoSerialPort.Instance;
@@ -1919,13 +1917,11 @@ namespace EFCryptoCommunication
                 Status.sm_CRT = newArray[8];
                 Status.vmi_nustatymai = newArray[9];
                 Status.AES_raktai = newArray[10];
-                // Indices 11 to 13 are not read, so those status bits never reach the JSON.
-                // Everything up to 18 is mapped one flag per bit.
-                Status.neregistruotas = newArray[14];
-                Status.sm_deaktyvuotas = newArray[15];
-                Status.sm_settings_RQ = newArray[16];
-                Status.Privalomas_Z = newArray[17];
-                Status.Pasirasyta_Z = newArray[18];
+                Status.neregistruotas = newArray[11];
+                Status.sm_deaktyvuotas = newArray[12];
+                Status.sm_settings_RQ = newArray[13];
+                Status.Privalomas_Z = newArray[14];
+                Status.Pasirasyta_Z = newArray[15];
 
                 // Bits 31 down to 28 of the status word form a 4-bit number, with bit 31 as its
                 // most significant bit. Four zeros are put in front so the 8-character binary
@@ -2017,13 +2013,13 @@ namespace EFCryptoCommunication
                 byte[] bytesDate_Time = new byte[6];
 
                 byte[] bytesDate = BitConverter.GetBytes(objRequest.date_Time);
+                Array.Reverse(bytesDate);
                 Buffer.BlockCopy(bytesDate, 0, bytesDate_Time, position, 4);
-                Array.Reverse(bytesDate_Time);//verified
                 position += 4;
 
                 byte[] bytesTime = BitConverter.GetBytes(objRequest.timeZone);
+                Array.Reverse(bytesTime);
                 Buffer.BlockCopy(bytesTime, 0, bytesDate_Time, position, 2);
-                Array.Reverse(bytesDate_Time);//verified
                 position += 2;
 
                 Buffer.BlockCopy(bytesDate_Time, 0, bytes, 0, position);

@@ -51,8 +51,8 @@ namespace EFCryptoCommunication
                 DtrEnable = false;
                 EFCryptoDBLib.efCryptoCOMSettings = EFCryptoDBLib.EFCryptoCOMSettingsDBRead();
                 ReadTimeout = EFCryptoDBLib.efCryptoCOMSettings.EFCryptoCOMTimeout;
-                // The port number comes from the stored settings, so a value of 3 gives "COM3".
-                PortName = "COM" + EFCryptoDBLib.efCryptoCOMSettings.EFCryptoCOMPort.ToString();
+                // The port number comes from the stored settings, so a value of 3 gives "COM3" (/dev/ttyS2 on Unix).
+                PortName = PortNameOf(EFCryptoDBLib.efCryptoCOMSettings.EFCryptoCOMPort);
                 BaudRate = EFCryptoDBLib.efCryptoCOMSettings.EFCryptoCOMBaudRate;
             }
             catch (Exception e)
@@ -61,6 +61,14 @@ namespace EFCryptoCommunication
                 throw new EFCryptoException(770, e.Message);
             }
         }
+        /// <summary>
+        /// Name of the stored port number n: COMn on Windows, /dev/ttyS(n-1) on Unix (COM1 is /dev/ttyS0).
+        /// </summary>
+        internal static string PortNameOf(int n)
+        {
+            return Environment.OSVersion.Platform == PlatformID.Unix ? "/dev/ttyS" + (n - 1) : "COM" + n;
+        }
+
         public static EFCryptoSerialPort Instance
         {
             get
