@@ -19,6 +19,8 @@ using Resto.Front.Api.DravoRia.Helpers;
 using Resto.Front.Api.DravoRia.LocalStorage;
 using Resto.Front.Api.DravoRia.LocalStorage.Models;
 using Resto.Front.Api.DravoRia.Resourses;
+using TalnotixTypes = Resto.Front.Api.DravoRia.TalnotixTypes;
+using Helpers = Resto.Front.Api.DravoRia.Helpers;
 using Resto.Front.Api.Exceptions;
 using Resto.Front.Api.UI;
 using System;
