@@ -11,7 +11,8 @@ namespace EFCrypto.Tests
     /// <summary>
     /// Runs before the first test touches the library: the working folder (where the settings
     /// databases are created, file names with backslashes on Linux) is the test output folder,
-    /// without databases from an earlier run.
+    /// without databases from an earlier run; the stored port is 42 (/dev/ttyS41), where the
+    /// device tests link the module stand-in, clear of any real port.
     /// </summary>
     public class EFCryptoFixture
     {
@@ -20,6 +21,9 @@ namespace EFCrypto.Tests
             Directory.SetCurrentDirectory(AppDomain.CurrentDomain.BaseDirectory);
             foreach (var db in Directory.GetFiles(".", "*.db3"))
                 File.Delete(db);
+            var com = EFCryptoDB.EFCryptoDBLib.EFCryptoCOMSettingsDBRead();
+            com.EFCryptoCOMPort = 42;
+            EFCryptoDB.EFCryptoDBLib.EFCryptoCOMSettingsDBUpdate(com);
         }
     }
 
