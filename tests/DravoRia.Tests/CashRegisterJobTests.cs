@@ -266,12 +266,18 @@ namespace DravoRia.Tests
         [Fact]
         public void NoPrintTemplateEmptiesTheDocumentAndPrintTextSkipsIt()
         {
-            var document = new Document { Markup = XElement.Parse("<doc><section name=\"noprint\"><line>Marked goods</line></section></doc>") };
+            var defaults = (CashRegisterSettings)f.Factory.DefaultDeviceSettings;
+            f.Factory.Create(Guid.NewGuid(), new CashRegisterSettings { Settings = defaults.Settings.Select(s => s.Name == "NoPrintReceiptTemplate" ? new DeviceStringSetting { Name = s.Name, Value = "Marked" } : s).ToList() });
+            var document = new Document { Markup = XElement.Parse("<doc><section name=\"marked\"><line>Marked goods</line></section></doc>") };
             BeforeFormatDocumentHelpers.BeforeFormatDocumentHandler((Guid.NewGuid(), document));
 
             Assert.Empty(document.Markup.Elements());
             Assert.Equal("<nodoc><nodoc/>", document.Markup.Value);
             Assert.Equal("", f.Printed(() => Register.PrintText(new PrintTextTask { Document = document }, null, null)));
+
+            var plain = new Document { Markup = XElement.Parse("<doc><section name=\"NoPrint\"><line>Plain goods</line></section></doc>") };
+            BeforeFormatDocumentHelpers.BeforeFormatDocumentHandler((Guid.NewGuid(), plain));
+            Assert.Contains("Plain goods", f.Printed(() => Register.PrintText(new PrintTextTask { Document = plain }, null, null)));
         }
 
         [Fact]

@@ -6,6 +6,7 @@ namespace Resto.Front.Api.DravoRia.Helpers
     using System.Xml.Linq;
     using Resto.Front.Api.Data.Print;
     using Resto.Front.Api.TalnotixFiscalDriverPlugin;
+    using Resto.Front.Api.TalnotixDriverPlugin.TalnotixCashRegister;
     using Resto.Front.Api.DravoRia.TalnotixTypes;
     using Resto.Front.Api.DravoRia.Extensions;
 
@@ -37,7 +38,7 @@ namespace Resto.Front.Api.DravoRia.Helpers
             // markup and puts the marker in as text.
             if (arg.document != null && arg.document.Markup.Elements(FormatDocumentType.Section.GetEnumMemberValue())
                 .Any(x => string.Equals(x.Attribute(FormatDocumentType.Name.GetEnumMemberValue())?.Value,
-                    TalnotixSettings.DefaultNoPrintReceiptTemplateSettings?.Value,
+                    (TalnotixCashRegister.TalnotixSettings?.NoPrintReceiptTemplateSettings ?? TalnotixSettings.DefaultNoPrintReceiptTemplateSettings)?.Value,
                     StringComparison.OrdinalIgnoreCase)))
             {
                 arg.document.Markup.RemoveAll();
