@@ -549,9 +549,8 @@ namespace EFCryptoCommunication
 
                 var received = EFCommunicationUtils.EFCryptoSendReceive(SendCommand);
                 var decoded = EFCommunicationUtils.DecodeEFCryptoResponset(received);
+                EFCommunicationUtils.EFCryptoResponseErrorsCheck(decoded.SW);
 
-                // Unlike most readers here, no status-word check runs before parsing. The check
-                // runs only when errorCode is assigned after the fields are read.
                 OffLineParamsGetResponseO Params = new OffLineParamsGetResponseO();
 
                 int Position = 0x00;
@@ -2028,7 +2027,7 @@ namespace EFCryptoCommunication
 
                 var received = EFCommunicationUtils.EFCryptoSendReceive(SendCommand);
                 var decoded = EFCommunicationUtils.DecodeEFCryptoResponset(received);
-
+                EFCommunicationUtils.EFCryptoResponseErrorsCheck(decoded.SW);
 
                 SMGenerateAESKeysResponseO Obj = new SMGenerateAESKeysResponseO();
                 int Position = 0x00;

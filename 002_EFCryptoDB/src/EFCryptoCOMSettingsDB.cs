@@ -14,8 +14,7 @@ namespace EFCryptoDB
 
         /// <summary>
         /// Each file keeps one open and close pair per call; Open on a connection that is already
-        /// open throws, so a method that fails before Close leaves the next call on that file
-        /// failing too.
+        /// open throws, so every method closes its connection in finally, on failure as well.
         /// </summary>
         internal static SQLiteConnection CCDBBaseConnection = new SQLiteConnection("Data Source=C:\\Melnovia\\Databases\\EFCryptoSetttings.db3;Version=3;");
         internal static SQLiteConnection CCDBInfoConnection = new SQLiteConnection("Data Source=C:\\Melnovia\\Databases\\EFCrypto.db3;Version=3;");
@@ -30,12 +29,14 @@ namespace EFCryptoDB
         /// </summary>
         internal void EFCryptoCOMSettingsDBCreate()
         {
+            string created = null;
             try
             {
                 // CreateFile only makes an empty file; the table and its one default row are added
-                // next, and a failure between them leaves a file that this check will then skip.
+                // next, and a failure between them deletes the file again (finally), so the next
+                // start creates it afresh.
                 if (!File.Exists("C:\\Melnovia\\Databases\\EFCryptoSetttings.db3")) {
-                    SQLiteConnection.CreateFile("C:\\Melnovia\\Databases\\EFCryptoSetttings.db3");
+                    SQLiteConnection.CreateFile(created = "C:\\Melnovia\\Databases\\EFCryptoSetttings.db3");
                     CCDBBaseConnection.Open();
                     sqlQuery = "CREATE TABLE IF NOT EXISTS EFCryptoCOMSettings(EFCryptoCOMTimeout INT, EFCryptoCOMBaudRate INT, EFCryptoCOMPort INT)";
                     sqlCommand = new SQLiteCommand(sqlQuery, CCDBBaseConnection);
@@ -54,7 +55,7 @@ namespace EFCryptoDB
                 }
                 if (!File.Exists("C:\\Melnovia\\Databases\\EFTransportSetting.db3"))
                 {
-                    SQLiteConnection.CreateFile("C:\\Melnovia\\Databases\\EFTransportSetting.db3");
+                    SQLiteConnection.CreateFile(created = "C:\\Melnovia\\Databases\\EFTransportSetting.db3");
                     CCDBTransportConnection.Open();
                     sqlQuery = "CREATE TABLE IF NOT EXISTS EFTransportSettings(EFTransportKey TEXT, EFTransportPort INT)";
                     sqlCommand = new SQLiteCommand(sqlQuery, CCDBTransportConnection);
@@ -74,7 +75,7 @@ namespace EFCryptoDB
                 // strings on a fresh install.
                 if (!File.Exists("C:\\Melnovia\\Databases\\EFCrypto.db3"))
                 {
-                    SQLiteConnection.CreateFile("C:\\Melnovia\\Databases\\EFCrypto.db3");
+                    SQLiteConnection.CreateFile(created = "C:\\Melnovia\\Databases\\EFCrypto.db3");
                     CCDBInfoConnection.Open();
                     sqlQuery = @"CREATE TABLE IF NOT EXISTS EFCryptoInfo(securityModuleCertificate TEXT, symmetricKeyReceiptDocuments TEXT, 
                         symmetricKeyReceiptDocumentsSignature TEXT, symmetricKeyFiscalPreOrderDocument TEXT,
@@ -100,6 +101,7 @@ namespace EFCryptoDB
                     sqlCommand.ExecuteNonQuery();
                     CCDBInfoConnection.Close();
                 }
+                created = null;
             }
             catch (SQLiteException e)
             {
@@ -112,6 +114,14 @@ namespace EFCryptoDB
             {
                 EFLogger.log.Error("EFCryptoCOMSettingsDBCreate error: {0}", e.Message);
                 throw new EFCryptoExceptions.EFCryptoException(700, e.Message);
+            }
+            finally
+            {
+                CCDBBaseConnection.Close();
+                CCDBTransportConnection.Close();
+                CCDBInfoConnection.Close();
+                if (File.Exists(created))
+                    File.Delete(created);
             }
         }
 
@@ -157,6 +167,10 @@ namespace EFCryptoDB
                 EFLogger.log.Error("EFCryptoCOMSettingsDBRead error: {0}", e.Message);
                 throw new EFCryptoExceptions.EFCryptoException(700, e.Message);
             }
+            finally
+            {
+                CCDBBaseConnection.Close();
+            }
         }
 
         /// <summary>
@@ -195,6 +209,10 @@ namespace EFCryptoDB
                 EFLogger.log.Error("EFTransportSettingsDBRead error: {0}", e.Message);
                 throw new EFCryptoExceptions.EFCryptoException(700, e.Message);
             }
+            finally
+            {
+                CCDBTransportConnection.Close();
+            }
         }
 
         /// <summary>
@@ -225,6 +243,10 @@ namespace EFCryptoDB
                 EFLogger.log.Error("EFTransportSettingsDBUpdate error: {0}", e.Message);
                 throw new EFCryptoExceptions.EFCryptoException(700, e.Message);
             }
+            finally
+            {
+                CCDBTransportConnection.Close();
+            }
         }
 
         /// <summary>
@@ -254,6 +276,10 @@ namespace EFCryptoDB
             {
                 EFLogger.log.Error("EFCryptoCOMSettingsDBUpdate error: {0}", e.Message);
                 throw new EFCryptoExceptions.EFCryptoException(700, e.Message);
+            }
+            finally
+            {
+                CCDBBaseConnection.Close();
             }
         }
 
@@ -298,6 +324,10 @@ namespace EFCryptoDB
                 EFLogger.log.Error("EFCryptoInfoDBRead error: {0}", e.Message);
                 throw new EFCryptoExceptions.EFCryptoException(700, e.Message);
             }
+            finally
+            {
+                CCDBInfoConnection.Close();
+            }
         }
         /// <summary>
         /// Replaces all seven columns at once, so a caller changing one field must pass the others
@@ -334,6 +364,10 @@ namespace EFCryptoDB
             {
                 EFLogger.log.Error("EFCryptoInfoUpdate error: {0}", e.Message);
                 throw new EFCryptoExceptions.EFCryptoException(700, e.Message);
+            }
+            finally
+            {
+                CCDBInfoConnection.Close();
             }
         }
     }

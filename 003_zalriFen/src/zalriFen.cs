@@ -41,12 +41,11 @@ namespace zalriFen
                 EFLogger.log.Info("******************** zalriFen {0} loading ******************************", prjVersion);
 
                 // The environment checks run before either library object is created; if one
-                // throws, control jumps to the catch and neither field is assigned.
+                // throws, control jumps to the catch, which rethrows.
                 EFUtilities.EFUtilities.CheckNetVersion();
                 EFUtilities.EFUtilities.CheckTransportModule();
 
-                // If this constructor throws, cryptoCommunication is never created and stays null
-                // along with efCryptoDB.
+                // If this constructor throws, the catch below rethrows, so the type does not load.
                 ZalriFen.efCryptoDB = new EFCryptoDBLib();
                 cryptoCommunication = new EFCryptoCommunicationLib();
 
@@ -56,14 +55,14 @@ namespace zalriFen
             }
             catch (Exception ex)
             {
-                // The exception is logged and not rethrown, so the type still loads. Any field not
-                // yet assigned stays null, and every wrapper below then throws
-                // NullReferenceException when called.
+                // The exception is logged and rethrown, so the type does not load: every call
+                // then throws TypeInitializationException carrying this exception.
                 Logger nlog = LogManager.GetCurrentClassLogger();
                 nlog.Fatal("ZalriFen Init FAIL: {0} ", ex.Message);
                 nlog.Fatal("******************** zalriFen CLOSING ******************************");
                 EFLogger.log.Info(" ");
                 EFLogger.log.Info(" ");
+                throw;
             }
         }
 
