@@ -11,6 +11,7 @@ using Resto.Front.Api.Data.Device.Tasks;
 using Resto.Front.Api.Data.Orders;
 using Resto.Front.Api.Data.Payments;
 using Resto.Front.Api.Data.Print;
+using Resto.Front.Api.Data.Screens;
 using Resto.Front.Api.Data.View;
 using Resto.Front.Api.Devices;
 using Resto.Front.Api.DravoRia.Helpers;
@@ -52,6 +53,8 @@ namespace DravoRia.Tests
             public DateTime? ShowCalendarPopup(DateTime initialDate, string title, DateTime minDate, DateTime maxDate) => initialDate;
             public int ShowChooserPopup(string title, IReadOnlyList<string> items) => items.Count - 1;
         }
+
+        private sealed class PayScreen : IOrderPayScreen { }
 
         [Fact]
         public void B2_FactoryDefaultsComeFromThePrinterAndCreateMakesARegister()
@@ -184,6 +187,8 @@ namespace DravoRia.Tests
         {
             var juice = f.Product("Juice");
             PluginContext.Operations.PastOrders.Add(new PastOrder { Number = 31, CloseTime = DateTime.Today, Items = { new PastOrderItem { Product = juice, Amount = 1 } } });
+            // Another order of that number and day: the return fits the chosen one alone.
+            PluginContext.Operations.PastOrders.Add(new PastOrder { Number = 31, CloseTime = DateTime.Today, Items = { new PastOrderItem { Product = juice, Amount = 1 } } });
             ChequeTask Refund(int amount) => new ChequeTask { OrderId = Guid.NewGuid(), IsRefund = true, ResultSum = 2m * amount, Sales = { Sale(juice, amount, 2m, "1") }, CashPayments = { new ChequeCashPayment { Sum = 2m * amount } } };
             Do(Cheque(f.Order(2m, juice), 2m, Sale(juice, 1, 2m, "1")));
 
@@ -208,6 +213,13 @@ namespace DravoRia.Tests
 
             var sale = f.Printed(() => Do(Cheque(order, 15m, Sale(steak, 1, 15m, "1"))));
             Assert.Matches($@"PRE-RECEIPT No {billed.DocumentNumber} +15\.00\nTOTAL +15\.00\n(.*\n)*FISCAL RECEIPT No", sale);
+
+            // Guests: one named, one not; each sale is printed once, under its guest.
+            var wine = f.Product("Wine");
+            var guests = new BillTask { OrderId = f.Order(19m, steak, wine).Id, ResultSum = 19m, Sales = { Sale(steak, 1, 15m, "1"), Sale(wine, 1, 4m, "1") } };
+            guests.Sales[1].GuestName = "Ann";
+            var forGuests = f.Printed(() => Register.DoBillCheque(guests, null));
+            Assert.Equal((1, 1), (forGuests.Split(new[] { "Steak" }, StringSplitOptions.None).Length - 1, forGuests.Split(new[] { "Wine" }, StringSplitOptions.None).Length - 1));
         }
 
         [Fact]
@@ -229,6 +241,20 @@ namespace DravoRia.Tests
             Assert.Matches(@"NON-FISCAL RECEIPT\nFUNDS RECEIVED \(CASH\)\nBanquet advance\n", f.Printed(() => paid = Do(prepayment)));
             Assert.Equal(before.CashSum + 30m, paid.CashSum);
 
+            // On the pay screen, a prepayment whose id list is null is printed as one with ids.
+            var noIds = Cheque(f.Order(10m, advance), 10m, Sale(advance, 1, 10m, type: ChequeTransferType.Deposit));
+            noIds.PrepaymentIds = null;
+            CurrentScreenInfo.OnScreenChanged(new PayScreen());
+            try
+            {
+                paid = Do(noIds);
+            }
+            finally
+            {
+                CurrentScreenInfo.OnScreenChanged(null);
+            }
+            Assert.Equal(before.CashSum + 40m, paid.CashSum);
+
             var bottle = f.Product("Bottle");
             var tareOrder = f.Order(-1m, bottle);
             CashRegisterResult returned = null;
@@ -243,17 +269,26 @@ namespace DravoRia.Tests
             var document = new Document { Markup = XElement.Parse("<doc><f0>Kitchen order 12</f0><f1>2 x Soup</f1><pagecut/></doc>") };
             var printed = f.Printed(() => Register.PrintText(new PrintTextTask { Document = document }, null, null));
             Assert.Matches(@"NON-FISCAL RECEIPT\n(.*\n)*.*Kitchen order 12\n.*2 x Soup\n(.*\n)*NON-FISCAL RECEIPT No \d+\n", printed);
+
+            var barcode = new Document { Markup = XElement.Parse("<barcode data=\"4006381333931\">Scan me</barcode>") };
+            Assert.Contains("[BARCODE 7] 4006381333931\n", f.Printed(() => Register.PrintText(new PrintTextTask { Document = barcode }, null, null)));
         }
 
         [Fact]
         public void B12_FormattingHookPutsHeaderAndFooterOnThePreBill()
         {
-            var document = new Document { Markup = XElement.Parse("<doc><section name=\"Header\"><line>Welcome to Dravo</line></section><section name=\"Footer\"><line name=\"qr\">https://dravo.example/r/1</line></section></doc>") };
-            Assert.Same(document, BeforeFormatDocumentHelpers.BeforeFormatDocumentHandler((Guid.NewGuid(), document)));
+            var document = new Document { Markup = XElement.Parse("<doc><section><line>Unnamed</line></section><section name=\"Header\"><line>Welcome to Dravo</line></section><section name=\"Footer\"><line name=\"qr\">https://dravo.example/r/1</line></section></doc>") };
             var fish = f.Product("Fish");
             var order = f.Order(9m, fish);
+            // A register that waits for the hook before its pre-bill: the hook releases it.
+            var defaults = (CashRegisterSettings)f.Factory.DefaultDeviceSettings;
+            var waiting = f.Factory.Create(Guid.NewGuid(), new CashRegisterSettings { Settings = defaults.Settings.Select(s => s.Name == "WaitingForTheDocumentHandler" ? new DeviceBooleanSetting { Name = s.Name, Value = true } : s).ToList() });
+            var waitingBill = System.Threading.Tasks.Task.Run(() => waiting.DoBillCheque(new BillTask { OrderId = order.Id, ResultSum = 9m, IsRefund = true }, null));
+            System.Threading.Thread.Sleep(1000);
             try
             {
+                Assert.Same(document, BeforeFormatDocumentHelpers.BeforeFormatDocumentHandler((Guid.NewGuid(), document)));
+                Assert.True(waitingBill.Wait(2000));
                 var printed = f.Printed(() => Register.DoBillCheque(new BillTask { OrderId = order.Id, ResultSum = 9m, Sales = { Sale(fish, 1, 9m, "1") } }, null));
                 Assert.Matches(@"Welcome to Dravo\nFish\n.*\n\[BARCODE 7\] https://dravo\.example/r/1\nTOTAL", printed);
             }
@@ -316,6 +351,8 @@ namespace DravoRia.Tests
             Assert.Equal(BrideZoErrorCodes.GetMessage(25), ex.Message);
             Assert.Contains("*** DOCUMENT CANCELLED ***", printed);
             Assert.Equal(before.TotalIncomeSum, Register.GetCashRegisterData().TotalIncomeSum);
+            // Any other failure of a command reaches the caller as well.
+            Assert.Throws<InvalidOperationException>(() => ExternalCommandLauncher.RunCommand(() => throw new InvalidOperationException("driver fault")));
         }
 
         [Fact]

@@ -25,6 +25,9 @@ namespace Resto.Front.Api.DravoRia
         // Держим список всех подписок
         private readonly List<IDisposable> subscriptions;
 
+        // True once this plug-in has started its own UI dispatcher, the only one it shuts down.
+        private static bool _ownUiDispatcher;
+
         /// <summary>
         /// Order matters: culture comes before the factory so its labels are localized, and the
         /// launcher is started before the factory reads the VAT table through it.
@@ -65,10 +68,10 @@ namespace Resto.Front.Api.DravoRia
                 subscriptions.Add(PluginContext.Notifications.BeforeDoCheque.Subscribe(OnBeforeDoCheque));
                 // Single throws if no point of sale, or more than one, uses the last register
                 // created, so Register must already be set.
-                PluginContext.Notifications.BillChequePosResolving.Subscribe(_ =>
+                subscriptions.Add(PluginContext.Notifications.BillChequePosResolving.Subscribe(_ =>
                 {
                     return PluginContext.Operations.GetHostTerminalPointsOfSale().Single(pos => pos.CashRegister.Id == TalnotixFactory.Register.DeviceId);
-                });
+                }));
                 InitializeUiDispatcher();
             }
             catch (LicenseRestrictionException exception)
@@ -108,8 +111,9 @@ namespace Resto.Front.Api.DravoRia
                         subscription?.Dispose();
                     }
                 }
-                // Subscriptions are released first, then the dispatcher and the launcher.
-                ShutdownUiDispatcher();
+                // Subscriptions are released first, then the dispatcher (if this plug-in started
+                // one) and the launcher.
+                if (_ownUiDispatcher) ShutdownUiDispatcher();
                 ExternalCommandLauncher.Dispose();
             }
             catch (Exception e)
@@ -180,6 +184,7 @@ namespace Resto.Front.Api.DravoRia
 
                 // Wait for dispatcher thread to start
                 uiThreadStartedSignal.WaitOne();
+                _ownUiDispatcher = true;
             }
         }
 

@@ -64,8 +64,8 @@ namespace Resto.Front.Api.DravoRia.Helpers
             var lst = new List<string>();
 
             var elementsByAttribute = elements.Where(e => e
-                .Attribute(FormatDocumentType.Name.GetEnumMemberValue()).Value
-                .Equals(name, StringComparison.InvariantCultureIgnoreCase));
+                .Attribute(FormatDocumentType.Name.GetEnumMemberValue())?.Value?
+                .Equals(name, StringComparison.InvariantCultureIgnoreCase) == true);
 
             if (elementsByAttribute == null)
             {

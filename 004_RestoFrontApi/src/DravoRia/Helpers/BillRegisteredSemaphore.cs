@@ -20,12 +20,12 @@ namespace Resto.Front.Api.DravoRia.Helpers
         }
 
         /// <summary>
-        /// Set releases current waiters, then Reset re-arms so later waits block again.
+        /// Releases current waiters: the event they wait on is set and stays set, and a fresh
+        /// one takes its place, so later waits block again.
         /// </summary>
         internal static void Reset()
         {
-            _manualResetEvent.Set();
-            _manualResetEvent.Reset();
+            Interlocked.Exchange(ref _manualResetEvent, new ManualResetEventSlim()).Set();
         }
 
         private static int GetMillisecondsTimeout()

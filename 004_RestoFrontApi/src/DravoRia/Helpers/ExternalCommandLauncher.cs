@@ -55,8 +55,7 @@ namespace Resto.Front.Api.DravoRia.Helpers
 
         public static String GetFiscalInfo(int iType)
         {
-            // Stays zero if the command fails and RunCommand swallows a general exception, so a
-            // failed read can come back as null.
+            // Stays zero if the command fails, and RunCommand then throws.
             IntPtr ptrInfo = new IntPtr();
             RunCommand(() => _talnotixFiscal.GetFiscalInfo(iType, out ptrInfo));
             return Marshal.PtrToStringAnsi(ptrInfo);
@@ -250,7 +249,15 @@ namespace Resto.Front.Api.DravoRia.Helpers
         /// <param name="pstrLine">Comment line to be printed. If there are no entries, a space is recommended.</param>
         public static void PrintCommentLine(string pstrLine)
         {
-            RunCommand(() => _talnotixFiscal.PrintCommentLine(Marshal.StringToHGlobalAnsi(pstrLine), 0));
+            var line = Marshal.StringToHGlobalAnsi(pstrLine);
+            try
+            {
+                RunCommand(() => _talnotixFiscal.PrintCommentLine(line, 0));
+            }
+            finally
+            {
+                Marshal.FreeHGlobal(line);
+            }
         }
 
         /// <summary>
@@ -259,7 +266,17 @@ namespace Resto.Front.Api.DravoRia.Helpers
         /// </summary>
         public static void PrintRecItem(string pstrDescription, double rQuantity, double rUnitPrice, int iVATID, string pstrDimension)
         {
-            RunCommand(() => _talnotixFiscal.PrintRecItem(Marshal.StringToHGlobalAnsi(pstrDescription), rQuantity, rUnitPrice, iVATID, Marshal.StringToHGlobalAnsi(pstrDimension)));
+            var description = Marshal.StringToHGlobalAnsi(pstrDescription);
+            var dimension = Marshal.StringToHGlobalAnsi(pstrDimension);
+            try
+            {
+                RunCommand(() => _talnotixFiscal.PrintRecItem(description, rQuantity, rUnitPrice, iVATID, dimension));
+            }
+            finally
+            {
+                Marshal.FreeHGlobal(description);
+                Marshal.FreeHGlobal(dimension);
+            }
         }
 
         public static void PrintTareItem(string pstrDescription, double rQuantity, double rUnitPrice)
@@ -338,7 +355,15 @@ namespace Resto.Front.Api.DravoRia.Helpers
         /// </summary>
         public static void PrintNonFiscalLine(string pstrLine)
         {
-            RunCommand(() => _talnotixFiscal.PrintNonFiscalLine(Marshal.StringToHGlobalAnsi(pstrLine), 0));
+            var line = Marshal.StringToHGlobalAnsi(pstrLine);
+            try
+            {
+                RunCommand(() => _talnotixFiscal.PrintNonFiscalLine(line, 0));
+            }
+            finally
+            {
+                Marshal.FreeHGlobal(line);
+            }
         }
 
         public static void PayIn(double rSum)
@@ -445,7 +470,7 @@ namespace Resto.Front.Api.DravoRia.Helpers
 
         /// <summary>
         /// Every failure path calls ResetFiscal, which cancels any open receipt on the register
-        /// before the error is passed on.
+        /// before the error is passed on; a failing ResetFiscal itself is not reset again.
         /// </summary>
         public static void RunCommand(Func<int> command)
         {
@@ -458,15 +483,14 @@ namespace Resto.Front.Api.DravoRia.Helpers
             {
                 PluginContext.Log.DebugError($@"{methodName} :: Command not executed.");
                 PluginContext.Log.DebugError($@"{methodName} :: ErrorEx code - {ex.ErrorCode}", ex);
-                // ResetFiscal itself goes through RunCommand, so a failing reset runs this handler
-                // again and can recurse.
-                ResetFiscal();
+                // ResetFiscal itself goes through RunCommand, so a failing reset is not reset again.
+                if (methodName != nameof(ResetFiscal)) ResetFiscal();
                 throw new DeviceException(BrideZoErrorCodes.GetMessage(ex.ErrorCode));
             }
             catch (EntryPointNotFoundException ex)
             {
                 PluginContext.Log.DebugError($@" Command not executed.", ex);
-                ResetFiscal();
+                if (methodName != nameof(ResetFiscal)) ResetFiscal();
                 // This also fires when the driver lacks an export the wrapper binds.
                 throw new Exception("Operation not supported", ex);
             }
@@ -474,22 +498,23 @@ namespace Resto.Front.Api.DravoRia.Helpers
             {
                 PluginContext.Log.DebugError($"{methodName} :: Command not executed.", ex);
                 PluginContext.Log.DebugError($"{methodName} :: {ex.Message}");
-                ResetFiscal();
+                if (methodName != nameof(ResetFiscal)) ResetFiscal();
                 throw;
             }
             catch (DeviceException ex)
             {
                 PluginContext.Log.DebugError("Command not executed.", ex);
                 PluginContext.Log.DebugError($"{methodName} :: {ex.Message}");
-                ResetFiscal();
+                if (methodName != nameof(ResetFiscal)) ResetFiscal();
                 throw;
             }
             catch (Exception ex)
             {
-                // A general exception is logged only as a warning and is not rethrown, so the
-                // caller sees success.
-                ResetFiscal();
+                // A general exception is logged as a warning and rethrown, so the caller does not
+                // take the command for done.
+                if (methodName != nameof(ResetFiscal)) ResetFiscal();
                 PluginContext.Log.DebugWarn(ex.Message);
+                throw;
             }
         }
 

@@ -11,8 +11,8 @@ namespace Resto.Front.Api.DravoRia.Helpers
     internal static class OrderItemValidator
     {
         /// <summary>
-        /// Returns true when every returned dish, grouped by name, exists in the past orders and
-        /// its summed amount does not exceed the summed past amount; otherwise returns false and
+        /// Returns true when every returned dish, grouped by name, exists in the chosen past order
+        /// and its summed amount does not exceed the amount there; otherwise returns false and
         /// sets error.
         /// </summary>
         internal static bool CheckOrderReturnCompatibility(List<ChequeSale> sales,
@@ -30,11 +30,10 @@ namespace Resto.Front.Api.DravoRia.Helpers
                 .Items
                 .Select(item => item.Product.Name);
             
-            // Totals are summed over all matching past orders, not just the chosen one, so one
-            // dish can be returned against the amounts of several orders with the same number and
-            // date.
-            var pastDishesTotal = pastOrders
-                .SelectMany(order => order.Items)
+            // Totals are summed over the chosen past order only, not the others with the same
+            // number and date.
+            var pastDishesTotal = pastOrders.ElementAt(elementIndex)
+                .Items
                 .GroupBy(item => item.Product.Name)
                 .Select(group => new DishItem
                 {

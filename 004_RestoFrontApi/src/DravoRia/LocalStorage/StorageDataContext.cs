@@ -46,7 +46,10 @@ namespace Resto.Front.Api.DravoRia.LocalStorage
 
         internal void RemoveCheque(Guid orderId) => ExecuteDatabaseOperation(() =>
         {
-            ChequeTransactions.DeleteOnSubmit(TryGetCheque(orderId));
+            // An order with no stored row has nothing to remove.
+            var cheque = TryGetCheque(orderId);
+            if (cheque != null)
+                ChequeTransactions.DeleteOnSubmit(cheque);
         });
 
         private T ExecuteDatabaseOperation<T>(Func<T> func)

@@ -582,7 +582,7 @@ namespace Resto.Front.Api.TalnotixDriverPlugin.TalnotixCashRegister
             _log.StartMethod();
             // Groups sales by guest name. Sales of one guest are printed together even if they are
             // interleaved in the task.
-            var saleGroups = сhequeTask.Sales.GroupBy(cs => cs.GuestName).Select(g => new {GuestName = g.Key, ChequeSales = g.ToList()});
+            var saleGroups = сhequeTask.Sales.GroupBy(cs => cs.GuestName ?? string.Empty).Select(g => new {GuestName = g.Key, ChequeSales = g.ToList()});
             var isPaymentChequeForGuests = saleGroups.Count() > MoreThanOneCustomer;
             if (isPaymentChequeForGuests)
             {
@@ -591,8 +591,8 @@ namespace Resto.Front.Api.TalnotixDriverPlugin.TalnotixCashRegister
             foreach (var saleGroup in saleGroups)
             {
                 if (isPaymentChequeForGuests) PrintComment(saleGroup.GuestName);
-                // The guest name filter is ignored when the name is null or empty, so a group
-                // without a guest name prints all sales of the task.
+                // Sales without a guest name form one group under the empty name, which filters
+                // them alone.
                 ProceedSales(сhequeTask, saleGroup.GuestName);
                 if (isPaymentChequeForGuests)
                 {
@@ -801,9 +801,9 @@ namespace Resto.Front.Api.TalnotixDriverPlugin.TalnotixCashRegister
         {
             _log.StartMethod();
             IEnumerable<ChequeSale> sales = chequeTask.Sales;
-            if (!string.IsNullOrEmpty(filterByGuestName))
+            if (filterByGuestName != null)
             {
-                sales = sales.Where(s => s.GuestName == filterByGuestName);
+                sales = sales.Where(s => (s.GuestName ?? string.Empty) == filterByGuestName);
             }
             _log.FinishMethod();
             return sales;
@@ -1090,7 +1090,7 @@ namespace Resto.Front.Api.TalnotixDriverPlugin.TalnotixCashRegister
             {
                 return;
             }
-            var fullFill = chequeTask.PrepaymentIds.Count != 0;
+            var fullFill = chequeTask.PrepaymentIds?.Count != 0;
             if (order != null && order.ResultSum > 0 && order.Payments.All(p => p.IsPrepay || p.IsFiscalizedExternally) && !fullFill)
             {
                 var errorText = Resource.ResourceManager.GetString("FullPrepaymentError", CultureInfo.CurrentCulture);
@@ -1466,7 +1466,7 @@ namespace Resto.Front.Api.TalnotixDriverPlugin.TalnotixCashRegister
                                 var barCodeData = text;
                                 if (!attributes.TryGetValue("data", out barCodeData))
                                     barCodeData = text;
-                                ExternalCommandLauncher.PrintNonFiscalLine(text);
+                                ExternalCommandLauncher.PrintBarCode(barCodeData);
                                 break;
                             case "qrcode":
                                 ExternalCommandLauncher.PrintNonFiscalLine(text);

@@ -154,11 +154,10 @@ namespace Resto.Front.Api.TalnotixDriverPlugin.Windows.View
         }
 
         /// <summary>
-        /// Reads all number boxes regardless of the visible panel; &amp;&amp; binds before ||, so a
-        /// single number or both range ends enable the button.
+        /// Reads the number boxes of the visible panel: the single number, or both range ends.
         /// </summary>
         private bool EnableReporButton() =>
-            !string.IsNullOrEmpty(zReportNumberTextBox.Text) ||
+            sp_ZReportNum.Visibility == Visibility.Visible ? !string.IsNullOrEmpty(zReportNumberTextBox.Text) :
             !string.IsNullOrEmpty(tb_FromReportNumber.Text) && !string.IsNullOrEmpty(tb_ToReportNumber.Text);
 
         private void ZReportNumberTextBox_TextChanged(object sender, TextChangedEventArgs e)
