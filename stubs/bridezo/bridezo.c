@@ -1,6 +1,6 @@
 /*
  * Stand-in for bridezo.dll, the fiscal printer's native driver that the plug-in in
- * 004_RestoFrontApi binds by name (TalnotixFiscal) and drives through ExternalCommandLauncher.
+ * Resto.Front.Api.DravoRia binds by name (TalnotixFiscal) and drives through ExternalCommandLauncher.
  * Built as a Linux shared object named bridezo.dll (stubs/Makefile); the plug-in loads it with
  * the kernel32 stand-in's LoadLibrary/GetProcAddress. It keeps a printer's state for the run:
  * states ZIDLE/IDLE/FIS/NONFIS, receipts, payments, drawer cash, day totals, Z reports,

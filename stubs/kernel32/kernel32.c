@@ -1,5 +1,5 @@
 /*
- * Stand-in for the few kernel32.dll calls of TalnotixLibrary (004_RestoFrontApi): LoadLibrary,
+ * Stand-in for the few kernel32.dll calls of TalnotixLibrary (Resto.Front.Api.DravoRia): LoadLibrary,
  * GetProcAddress, FreeLibrary, SetDllDirectory and FormatMessage, over dlopen/dlsym/dlclose.
  * Built as libkernel32.so (stubs/Makefile); Mono reaches it through the plug-in's
  * Resto.Front.Api.DravoRia.dll.config (dllmap kernel32.dll -> libkernel32.so). Ansi strings
