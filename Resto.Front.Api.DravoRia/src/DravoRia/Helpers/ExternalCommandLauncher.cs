@@ -74,17 +74,17 @@ namespace Resto.Front.Api.DravoRia.Helpers
         }
 
         /// <summary>
-        /// Adds the last field of every info code from bInfoCode to eInfoCode inclusive. Empty
+        /// Adds the last field of every info code from firstInfoCode to lastInfoCode inclusive. Empty
         /// answers count as zero.
         /// </summary>
-        private static decimal PaymentsSum(int bInfoCode, int eInfoCode)
+        private static decimal PaymentsSum(int firstInfoCode, int lastInfoCode)
         {
-            var ireceipts = decimal.Zero;
-            for (int i = bInfoCode; i <= eInfoCode; i++)
+            var sum = decimal.Zero;
+            for (int i = firstInfoCode; i <= lastInfoCode; i++)
             {
-                ireceipts += GetFiscalInfoA(i).LastOrDefault()?.FromMoneyString() ?? decimal.Zero;
+                sum += GetFiscalInfoA(i).LastOrDefault()?.FromMoneyString() ?? decimal.Zero;
             }
-            return ireceipts;
+            return sum;
         }
 
         public static decimal GetTotalIncomeSum()
@@ -92,9 +92,9 @@ namespace Resto.Front.Api.DravoRia.Helpers
             // Total income is the last field of info 130 plus the payment sums from codes 140 to
             // 148, which is nine codes. For example, 100.00 plus 20.00 and 5.00 from two of those
             // codes gives 125.00.
-            var receipts = GetFiscalInfoA(130).LastOrDefault()?.FromMoneyString() ?? decimal.Zero;
-            var ireceipts = PaymentsSum(140, 148);
-            return receipts + ireceipts;
+            var cashSales = GetFiscalInfoA(EInfoType.SalesInCash).LastOrDefault()?.FromMoneyString() ?? decimal.Zero;
+            var paymentsSum = PaymentsSum(140, 148);
+            return cashSales + paymentsSum;
         }
 
         public static IEnumerable<KeyValuePair<string, string>> GetVatTable()
@@ -106,12 +106,12 @@ namespace Resto.Front.Api.DravoRia.Helpers
                 // read. Missing ones are skipped, so the list may hold fewer than six entries.
                 if (Enum.TryParse($@"VATTableItem{i}", true, out EInfoType vatInfoType))
                 {
-                    var iArray = GetFiscalInfoA(vatInfoType);
+                    var fields = GetFiscalInfoA(vatInfoType);
                     // The first field is taken as the rate name and the last as the rate; with a
                     // single-field answer both are the same string.
                     list.Add( new KeyValuePair<string, string>( 
-                        /*vat name = */ iArray.First(), 
-						/*vat rate (%) = */ iArray.Last() ) );
+                        /*vat name = */ fields.First(), 
+						/*vat rate (%) = */ fields.Last() ) );
                 }
             }
 
