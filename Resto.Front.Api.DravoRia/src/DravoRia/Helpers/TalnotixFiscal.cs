@@ -462,7 +462,7 @@ namespace Resto.Front.Api.DravoRia.Helpers
         /// This calls the PrintZReport export through the Cdecl delegate. PrintZReport below calls
         /// it through the StdCall one.
         /// </summary>
-        public int PrintZRepor() => _printZReportDelegate.Invoke();
+        public int PrintZReportCdecl() => _printZReportDelegate.Invoke();
 
         /// <summary>
         /// The ! only silences the compiler. If the lookup left this field null, the call throws
