@@ -55,12 +55,12 @@ namespace Resto.Front.Api.DravoRia.Helpers
         /// </summary>
         public T GetFunction<T>(string functionName) where T : Delegate
         {
-            IntPtr p = GetProcAddress(_handle, functionName);
-            if (p == IntPtr.Zero)
+            IntPtr address = GetProcAddress(_handle, functionName);
+            if (address == IntPtr.Zero)
             {
                 throw new Exception("Function " + functionName + " not found");
             }
-            return Marshal.GetDelegateForFunctionPointer<T>(p);
+            return Marshal.GetDelegateForFunctionPointer<T>(address);
         }
 
         private static String Win32Message(int err)
