@@ -32,16 +32,16 @@ namespace Resto.Front.Api.DravoRia.Helpers
 			string[] files = Directory.GetFiles(lSourceDerectory, _searchPattern, SearchOption.TopDirectoryOnly);
 			try
 			{
-				foreach (string fileName in files)
+				foreach (string sourceFileName in files)
 				{
-					string file            = Path.GetFileName(fileName);
-					string destFileName    = Path.Combine(_libraryPatchPlugin.DerectoryLib, file);
+					string fileName        = Path.GetFileName(sourceFileName);
+					string destFileName    = Path.Combine(_libraryPatchPlugin.DerectoryLib, fileName);
 
-					_log.DebugInfo(@"fileName " + file + @" , destFileName " + destFileName);
+					_log.DebugInfo(@"fileName " + fileName + @" , destFileName " + destFileName);
 					
 					// The first failed copy stops the loop; files already copied stay in place,
 					// and the error is logged without being thrown.
-					File.Copy(fileName, destFileName, true);
+					File.Copy(sourceFileName, destFileName, true);
 				}
 			}
 			catch (Exception e)
