@@ -116,12 +116,12 @@ namespace Resto.Front.Api.DravoRia.Extensions
         /// </summary>
         private static string Message(string function, string text, object data)
         {
-            var className = string.Empty;
+            var dataText = string.Empty;
             
             if (data != null)
-                className = $"{data.GetType()} is:{Serialize(data)}";
+                dataText = $"{data.GetType()} is:{Serialize(data)}";
 
-            return $"{function}:: {text}: {className}";
+            return $"{function}:: {text}: {dataText}";
         }
     }
 }
