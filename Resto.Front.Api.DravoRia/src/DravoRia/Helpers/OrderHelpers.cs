@@ -84,7 +84,7 @@ namespace Resto.Front.Api.DravoRia.Helpers
             if (order == null)
                 return new Dictionary<Guid, Guid>();
 
-            var dic = new Dictionary<Guid, Guid>();
+            var productIdsByItemId = new Dictionary<Guid, Guid>();
             
             foreach (var orderItem in order.Items.Where(item => !item.Deleted))
             {
@@ -97,10 +97,10 @@ namespace Resto.Front.Api.DravoRia.Helpers
                 };
 
                 foreach (var pair in result)
-                    dic.Add(pair.Key, pair.Value);
+                    productIdsByItemId.Add(pair.Key, pair.Value);
             }
 
-            return dic;
+            return productIdsByItemId;
         }
     }
 }
