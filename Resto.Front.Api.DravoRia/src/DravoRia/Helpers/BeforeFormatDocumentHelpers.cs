@@ -61,7 +61,7 @@ namespace Resto.Front.Api.DravoRia.Helpers
         /// </summary>
         private static IEnumerable<string> ElementValueByName(this IEnumerable<XElement> elements, string name)
         {
-            var lst = new List<string>();
+            var values = new List<string>();
 
             var elementsByAttribute = elements.Where(e => e
                 .Attribute(FormatDocumentType.Name.GetEnumMemberValue())?.Value?
@@ -69,7 +69,7 @@ namespace Resto.Front.Api.DravoRia.Helpers
 
             if (elementsByAttribute == null)
             {
-                return lst;
+                return values;
             }
 
             foreach (var element in elementsByAttribute.Elements())
@@ -79,15 +79,15 @@ namespace Resto.Front.Api.DravoRia.Helpers
                     ?.Value?.Equals(FormatDocumentType.Qr.GetEnumMemberValue(), StringComparison.InvariantCultureIgnoreCase);
                 if (isQrAttribute == true)
                 {
-                    lst.Add(QR_PREFIX + element.Value);
+                    values.Add(QR_PREFIX + element.Value);
                 }
                 else
                 {
-                    lst.Add(element.Value);
+                    values.Add(element.Value);
                 }
             }
 
-            return lst;
+            return values;
         }
     }
 }
