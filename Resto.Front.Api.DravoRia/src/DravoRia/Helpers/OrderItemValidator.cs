@@ -26,10 +26,6 @@ namespace Resto.Front.Api.DravoRia.Helpers
             error = string.Empty;
             
             // ElementAt throws if the chosen index is outside pastOrders.
-            var items = pastOrders.ElementAt(elementIndex)
-                .Items
-                .Select(item => item.Product.Name);
-            
             // Totals are summed over the chosen past order only, not the others with the same
             // number and date.
             var pastDishesTotal = pastOrders.ElementAt(elementIndex)
