@@ -38,8 +38,7 @@ namespace EFCryptoCommunication
 
                 // The read length asked for is 464, which is the 456 data bytes parsed below plus
                 // 8. Every reader in this class uses the same pattern: data length plus 8.
-                byte[] SendCommand = new byte[14];
-                SendCommand = EFCommunicationUtils.FormatEFCryptoSendRequestWithoutData(0x70, (byte)EFCryptoAPDUCoda.EF_CASH_REGISTER_GetSMData, 0x00, 0x00, 464);
+                byte[] SendCommand = EFCommunicationUtils.FormatEFCryptoSendRequestWithoutData(0x70, (byte)EFCryptoAPDUCoda.EF_CASH_REGISTER_GetSMData, 0x00, 0x00, 464);
 
                 var received = EFCommunicationUtils.EFCryptoSendReceive(SendCommand);
                 var decoded = EFCommunicationUtils.DecodeEFCryptoResponset(received);
@@ -542,10 +541,9 @@ namespace EFCryptoCommunication
                 EFLogger.log.Info("SMGetOfflineLimits({0})");
                 EFCommunicationUtils.CheckEFCryptPortIsOpen();
 
-                byte[] SendCommand = new byte[14];
                 // Reads 26 bytes, which is the 18 data bytes below plus 8. The date-time is 4+2,
                 // followed by three 4-byte counters.
-                SendCommand = EFCommunicationUtils.FormatEFCryptoSendRequestWithoutData(0x70, (byte)EFCryptoAPDUCoda.EF_CASH_REGISTER_GetCashRegisterOfflineParameters, 0x00, 0x00, 26);
+                byte[] SendCommand = EFCommunicationUtils.FormatEFCryptoSendRequestWithoutData(0x70, (byte)EFCryptoAPDUCoda.EF_CASH_REGISTER_GetCashRegisterOfflineParameters, 0x00, 0x00, 26);
 
                 var received = EFCommunicationUtils.EFCryptoSendReceive(SendCommand);
                 var decoded = EFCommunicationUtils.DecodeEFCryptoResponset(received);
@@ -604,9 +602,8 @@ namespace EFCryptoCommunication
                 EFLogger.log.Info("SMGetCertificateCSR()");
                 EFCommunicationUtils.CheckEFCryptPortIsOpen();
 
-                byte[] SendCommand = new byte[14];
                 // The read length is 2056, which is up to 2048 bytes of data plus 8.
-                SendCommand = EFCommunicationUtils.FormatEFCryptoSendRequestWithoutData(0x74, (byte)EFCryptoAPDUCoda.EF_CASH_REGISTER_SaveCashRegisterToSMCertificate, 0x00, 0x00, 2056);
+                byte[] SendCommand = EFCommunicationUtils.FormatEFCryptoSendRequestWithoutData(0x74, (byte)EFCryptoAPDUCoda.EF_CASH_REGISTER_SaveCashRegisterToSMCertificate, 0x00, 0x00, 2056);
 
                 var received = EFCommunicationUtils.EFCryptoSendReceive(SendCommand);
                 var decoded = EFCommunicationUtils.DecodeEFCryptoResponset(received);
@@ -662,8 +659,7 @@ namespace EFCryptoCommunication
                 EFLogger.log.Info("SMGetSM_CRT()");
                 EFCommunicationUtils.CheckEFCryptPortIsOpen();
 
-                byte[] SendCommand = new byte[14];
-                SendCommand = EFCommunicationUtils.FormatEFCryptoSendRequestWithoutData(0x74, (byte)EFCryptoAPDUCoda.EF_CASH_REGISTER_GetSMCertificate, 0x00, 0x00, 2056);
+                byte[] SendCommand = EFCommunicationUtils.FormatEFCryptoSendRequestWithoutData(0x74, (byte)EFCryptoAPDUCoda.EF_CASH_REGISTER_GetSMCertificate, 0x00, 0x00, 2056);
 
                 var received = EFCommunicationUtils.EFCryptoSendReceive(SendCommand);
                 var decoded = EFCommunicationUtils.DecodeEFCryptoResponset(received);
@@ -714,10 +710,9 @@ namespace EFCryptoCommunication
                 EFLogger.log.Info("SMGetSMSettingsToSendTiVMI()");
                 EFCommunicationUtils.CheckEFCryptPortIsOpen();
 
-                byte[] SendCommand = new byte[14];
                 // Reads 520 bytes, which is the 256-byte settings block plus the 256-byte
                 // signature plus 8.
-                SendCommand = EFCommunicationUtils.FormatEFCryptoSendRequestWithoutData(0x72, (byte)EFCryptoAPDUCoda.EF_CASH_REGISTER_GetCashRegisterSettingsToSendTiVMI, 0x00, 0x00, 520);
+                byte[] SendCommand = EFCommunicationUtils.FormatEFCryptoSendRequestWithoutData(0x72, (byte)EFCryptoAPDUCoda.EF_CASH_REGISTER_GetCashRegisterSettingsToSendTiVMI, 0x00, 0x00, 520);
 
                 var received = EFCommunicationUtils.EFCryptoSendReceive(SendCommand);
                 var decoded = EFCommunicationUtils.DecodeEFCryptoResponset(received);
@@ -789,10 +784,9 @@ namespace EFCryptoCommunication
                 EFLogger.log.Info("GetSMTechnicalData()");
                 EFCommunicationUtils.CheckEFCryptPortIsOpen();
 
-                byte[] SendCommand = new byte[14];
                 // Reads 43 bytes, which is the 35 bytes parsed below plus 8: code (1), software
                 // code (2), series (24), and two version IDs (4 each).
-                SendCommand = EFCommunicationUtils.FormatEFCryptoSendRequestWithoutData(0x70, (byte)EFCryptoAPDUCoda.EF_CASH_REGISTER_GetSMHardwareData, 0x00, 0x00, 43);
+                byte[] SendCommand = EFCommunicationUtils.FormatEFCryptoSendRequestWithoutData(0x70, (byte)EFCryptoAPDUCoda.EF_CASH_REGISTER_GetSMHardwareData, 0x00, 0x00, 43);
 
                 var received = EFCommunicationUtils.EFCryptoSendReceive(SendCommand);
                 var decoded = EFCommunicationUtils.DecodeEFCryptoResponset(received);
@@ -861,15 +855,13 @@ namespace EFCryptoCommunication
                 // is returned as EF_CRYPTO_ERROR_NOT_HANDLED.
                 securityModuleIdentificationNo = securityModuleIdentificationNo.Length < 32 ? securityModuleIdentificationNo.PadRight(32) : securityModuleIdentificationNo.Substring(0, 32);
 
-                byte[] bytes = new byte[32];
                 // ASCII encoding gives one byte per character, and any non-ASCII character becomes
                 // '?'. That keeps the payload at exactly 32 bytes.
-                bytes = Encoding.ASCII.GetBytes(securityModuleIdentificationNo);
+                byte[] bytes = Encoding.ASCII.GetBytes(securityModuleIdentificationNo);
 
-                byte[] SendCommand = new byte[38];
                 // For commands that send data, the last argument is 8, meaning no reply data
                 // beyond the status block is expected.
-                SendCommand = EFCommunicationUtils.FormatEFCryptoSendRequest(0x73, (byte)EFCryptoAPDUCoda.EF_CASH_REGISTER_SetSMID_AI_ID, 0x00, 0x00, bytes, 8);
+                byte[] SendCommand = EFCommunicationUtils.FormatEFCryptoSendRequest(0x73, (byte)EFCryptoAPDUCoda.EF_CASH_REGISTER_SetSMID_AI_ID, 0x00, 0x00, bytes, 8);
 
                 var received = EFCommunicationUtils.EFCryptoSendReceive(SendCommand);
                 var decoded = EFCommunicationUtils.DecodeEFCryptoResponset(received);
@@ -908,8 +900,7 @@ namespace EFCryptoCommunication
             try
             {
                 EFLogger.log.Info("SMSetIDs({0})", requestJson);
-                SMSetIDsRequestO objRequest = new SMSetIDsRequestO();
-                objRequest = JsonConvert.DeserializeObject<SMSetIDsRequestO>(requestJson);
+                SMSetIDsRequestO objRequest = JsonConvert.DeserializeObject<SMSetIDsRequestO>(requestJson);
                 EFCommunicationUtils.CheckEFCryptPortIsOpen();
 
                 // Body layout is module registration number (4), register number (4), then person
@@ -975,8 +966,7 @@ namespace EFCryptoCommunication
             try
             {
                 EFLogger.log.Info("SMChangeCompanyCode({0})", requestJson);
-                APChangeCompanyCodeRequestO Obj = new APChangeCompanyCodeRequestO();
-                Obj = JsonConvert.DeserializeObject<APChangeCompanyCodeRequestO>(requestJson);
+                APChangeCompanyCodeRequestO Obj = JsonConvert.DeserializeObject<APChangeCompanyCodeRequestO>(requestJson);
                 EFCommunicationUtils.CheckEFCryptPortIsOpen();
 
                 // Only the first 8 bytes carry the person code, and the other 12 bytes are sent as
@@ -1027,8 +1017,7 @@ namespace EFCryptoCommunication
         {
             try
             {
-                APChangePOSDataRequestO objRequest = new APChangePOSDataRequestO();
-                objRequest = JsonConvert.DeserializeObject<APChangePOSDataRequestO>(requestJson);
+                APChangePOSDataRequestO objRequest = JsonConvert.DeserializeObject<APChangePOSDataRequestO>(requestJson);
 
                 EFLogger.log.Info("EFCryptoChangePOSData({0})", requestJson);
                 EFCommunicationUtils.CheckEFCryptPortIsOpen();
@@ -1100,8 +1089,7 @@ namespace EFCryptoCommunication
                 EFLogger.log.Info("SMSend_iEKA_Root_DP_Certificate({0})", requestJson);
                 EFCommunicationUtils.CheckEFCryptPortIsOpen();
 
-                PublicKeySendRequestO requestObj = new PublicKeySendRequestO();
-                requestObj = JsonConvert.DeserializeObject<PublicKeySendRequestO>(requestJson);
+                PublicKeySendRequestO requestObj = JsonConvert.DeserializeObject<PublicKeySendRequestO>(requestJson);
 
                 int position = 0x00;
                 Console.WriteLine(requestObj.sertPath);
@@ -1176,8 +1164,7 @@ namespace EFCryptoCommunication
                 EFLogger.log.Info("SMSend_AI_SM_CA_Certificate({0})", requestJson);
                 EFCommunicationUtils.CheckEFCryptPortIsOpen();
 
-                PublicKeySendRequestO requestObj = new PublicKeySendRequestO();
-                requestObj = JsonConvert.DeserializeObject<PublicKeySendRequestO>(requestJson);
+                PublicKeySendRequestO requestObj = JsonConvert.DeserializeObject<PublicKeySendRequestO>(requestJson);
 
                 int position = 0x00;
                 Console.WriteLine(requestObj.sertPath);
@@ -1242,8 +1229,7 @@ namespace EFCryptoCommunication
                 EFLogger.log.Info("SMUploadCertificate()");
                 EFCommunicationUtils.CheckEFCryptPortIsOpen();
 
-                SendSMCertificateRequestO requestObj = new SendSMCertificateRequestO();
-                requestObj = JsonConvert.DeserializeObject<SendSMCertificateRequestO>(requestJson);
+                SendSMCertificateRequestO requestObj = JsonConvert.DeserializeObject<SendSMCertificateRequestO>(requestJson);
 
                 int position = 0x00;
                 Console.WriteLine(requestObj.sertPath);
@@ -1308,8 +1294,7 @@ namespace EFCryptoCommunication
                 EFLogger.log.Info("SMSend_VMI_CRT({0})", requestJson);
                 EFCommunicationUtils.CheckEFCryptPortIsOpen();
 
-                SendPartnerCertificateRequestO requestObj = new SendPartnerCertificateRequestO();
-                requestObj = JsonConvert.DeserializeObject<SendPartnerCertificateRequestO>(requestJson);
+                SendPartnerCertificateRequestO requestObj = JsonConvert.DeserializeObject<SendPartnerCertificateRequestO>(requestJson);
 
                 int position = 0x00;
 
@@ -1376,8 +1361,7 @@ namespace EFCryptoCommunication
 
                 EFCommunicationUtils.CheckEFCryptPortIsOpen();
 
-                SendPartnerCertificateRequestO requestObj = new SendPartnerCertificateRequestO();
-                requestObj = JsonConvert.DeserializeObject<SendPartnerCertificateRequestO>(requestJson);
+                SendPartnerCertificateRequestO requestObj = JsonConvert.DeserializeObject<SendPartnerCertificateRequestO>(requestJson);
 
                 int position = 0x00;
 
@@ -1441,8 +1425,7 @@ namespace EFCryptoCommunication
             try
             {
                 EFLogger.log.Info("SMSignDoc({0})", requestJson);
-                ApSignDocumentRequestO objRequest = new ApSignDocumentRequestO();
-                objRequest = JsonConvert.DeserializeObject<ApSignDocumentRequestO>(requestJson);
+                ApSignDocumentRequestO objRequest = JsonConvert.DeserializeObject<ApSignDocumentRequestO>(requestJson);
 
                 EFCommunicationUtils.CheckEFCryptPortIsOpen();
 
@@ -1531,11 +1514,10 @@ namespace EFCryptoCommunication
                 Buffer.BlockCopy(bytestotalPayoutAmount, 0, bytes, position, 4); //verified
                 position += 4;
 
-                byte[] bytesdocumentHash = new byte[32];
                 // The hash string is converted to bytes, and exactly 32 of them are copied. A
                 // shorter result makes BlockCopy throw, and that surfaces as
                 // EF_CRYPTO_ERROR_NOT_HANDLED.
-                bytesdocumentHash = objRequest.documentHash.SHAStringToByteArray();
+                byte[] bytesdocumentHash = objRequest.documentHash.SHAStringToByteArray();
                 Buffer.BlockCopy(bytesdocumentHash, 0, bytes, position, 32);
 
                 position += 32;
@@ -1628,8 +1610,7 @@ namespace EFCryptoCommunication
             try
             {
                 EFLogger.log.Info("SMSendCryptoFromVMI({0})", requestJson);
-                VMICrytpoToSMSendRequestO requestobj = new VMICrytpoToSMSendRequestO();
-                requestobj = JsonConvert.DeserializeObject<VMICrytpoToSMSendRequestO>(requestJson);
+                VMICrytpoToSMSendRequestO requestobj = JsonConvert.DeserializeObject<VMICrytpoToSMSendRequestO>(requestJson);
 
                 EFCommunicationUtils.CheckEFCryptPortIsOpen();
 
@@ -1700,8 +1681,7 @@ namespace EFCryptoCommunication
             {
                 EFLogger.log.Info("SMSetHardwareSoftware({0})", requestJson);
 
-                SMSetSoftwareHardwareRequestO objRequest = new SMSetSoftwareHardwareRequestO();
-                objRequest = JsonConvert.DeserializeObject<SMSetSoftwareHardwareRequestO>(requestJson);
+                SMSetSoftwareHardwareRequestO objRequest = JsonConvert.DeserializeObject<SMSetSoftwareHardwareRequestO>(requestJson);
                 EFCommunicationUtils.CheckEFCryptPortIsOpen();
 
                 // Two 4-byte big-endian numbers fill the first 8 bytes of the 12-byte buffer, and
@@ -1892,8 +1872,7 @@ namespace EFCryptoCommunication
                 EFLogger.log.Info("SMGetStatus()");
                 EFCommunicationUtils.CheckEFCryptPortIsOpen();
 
-                byte[] SendCommand = new byte[14];
-                SendCommand = EFCommunicationUtils.FormatEFCryptoSendRequestWithoutData(0x70, (byte)EFCryptoAPDUCoda.EF_CASH_REGISTER_GetStatus, 0x00, 0x00, 8);
+                byte[] SendCommand = EFCommunicationUtils.FormatEFCryptoSendRequestWithoutData(0x70, (byte)EFCryptoAPDUCoda.EF_CASH_REGISTER_GetStatus, 0x00, 0x00, 8);
 
                 var received = EFCommunicationUtils.EFCryptoSendReceive(SendCommand);
                 var decoded = EFCommunicationUtils.DecodeEFCryptoResponset(received);
@@ -1961,8 +1940,7 @@ namespace EFCryptoCommunication
                 EFLogger.log.Info("SMGenerateRSAKeys()");
                 EFCommunicationUtils.CheckEFCryptPortIsOpen();
 
-                byte[] SendCommand = new byte[14];
-                SendCommand = EFCommunicationUtils.FormatEFCryptoSendRequestWithoutData(0x74, (byte)EFCryptoAPDUCoda.EF_CASH_REGISTER_GenerateRSAKeys, 0x00, 0x00, 8);
+                byte[] SendCommand = EFCommunicationUtils.FormatEFCryptoSendRequestWithoutData(0x74, (byte)EFCryptoAPDUCoda.EF_CASH_REGISTER_GenerateRSAKeys, 0x00, 0x00, 8);
 
                 var received = EFCommunicationUtils.EFCryptoSendReceive(SendCommand);
                 var decoded = EFCommunicationUtils.DecodeEFCryptoResponset(received);
@@ -2002,8 +1980,7 @@ namespace EFCryptoCommunication
                 EFLogger.log.Info("SMGenerateAESKeys()");
                 EFCommunicationUtils.CheckEFCryptPortIsOpen();
 
-                GenerateAESKeysRequestO objRequest = new GenerateAESKeysRequestO();
-                objRequest = JsonConvert.DeserializeObject<GenerateAESKeysRequestO>(requestJson);
+                GenerateAESKeysRequestO objRequest = JsonConvert.DeserializeObject<GenerateAESKeysRequestO>(requestJson);
                 int position = 0x00;
 
                 // The 6-byte body is the date-time stamp only. The reply is expected to be 1032
@@ -2093,9 +2070,8 @@ namespace EFCryptoCommunication
                 EFLogger.log.Info("SMStart_ROOT_SM_CRT_Update()");
                 EFCommunicationUtils.CheckEFCryptPortIsOpen();
 
-                byte[] SendCommand = new byte[14];
                 // Commands with no data and only a status reply ask for 8 bytes.
-                SendCommand = EFCommunicationUtils.FormatEFCryptoSendRequestWithoutData(0x76, (byte)EFCryptoAPDUCoda.EF_CASH_REGISTER_SetRootSMCertificateToUpdate, 0x00, 0x00, 8);
+                byte[] SendCommand = EFCommunicationUtils.FormatEFCryptoSendRequestWithoutData(0x76, (byte)EFCryptoAPDUCoda.EF_CASH_REGISTER_SetRootSMCertificateToUpdate, 0x00, 0x00, 8);
 
                 var received = EFCommunicationUtils.EFCryptoSendReceive(SendCommand);
                 var decoded = EFCommunicationUtils.DecodeEFCryptoResponset(received);
@@ -2134,8 +2110,7 @@ namespace EFCryptoCommunication
                 EFLogger.log.Info("SMStart_ROOT_DP_CRT_Update()");
                 EFCommunicationUtils.CheckEFCryptPortIsOpen();
 
-                byte[] SendCommand = new byte[14];
-                SendCommand = EFCommunicationUtils.FormatEFCryptoSendRequestWithoutData(0x76, (byte)EFCryptoAPDUCoda.EF_CASH_REGISTER_SetRootDPCertificateToUpdate, 0x00, 0x00, 8);
+                byte[] SendCommand = EFCommunicationUtils.FormatEFCryptoSendRequestWithoutData(0x76, (byte)EFCryptoAPDUCoda.EF_CASH_REGISTER_SetRootDPCertificateToUpdate, 0x00, 0x00, 8);
 
                 var received = EFCommunicationUtils.EFCryptoSendReceive(SendCommand);
                 var decoded = EFCommunicationUtils.DecodeEFCryptoResponset(received);
@@ -2174,8 +2149,7 @@ namespace EFCryptoCommunication
                 EFLogger.log.Info("SMStart_VMI_CRT_Update()");
                 EFCommunicationUtils.CheckEFCryptPortIsOpen();
 
-                byte[] SendCommand = new byte[14];
-                SendCommand = EFCommunicationUtils.FormatEFCryptoSendRequestWithoutData(0x76, (byte)EFCryptoAPDUCoda.EF_CASH_REGISTER_SetVMICertificateToUpdate, 0x00, 0x00, 8);
+                byte[] SendCommand = EFCommunicationUtils.FormatEFCryptoSendRequestWithoutData(0x76, (byte)EFCryptoAPDUCoda.EF_CASH_REGISTER_SetVMICertificateToUpdate, 0x00, 0x00, 8);
 
                 var received = EFCommunicationUtils.EFCryptoSendReceive(SendCommand);
                 var decoded = EFCommunicationUtils.DecodeEFCryptoResponset(received);
@@ -2215,8 +2189,7 @@ namespace EFCryptoCommunication
                 EFLogger.log.Info("SMStart_AI_CRT_Update()");
                 EFCommunicationUtils.CheckEFCryptPortIsOpen();
 
-                byte[] SendCommand = new byte[14];
-                SendCommand = EFCommunicationUtils.FormatEFCryptoSendRequestWithoutData(0x76, (byte)EFCryptoAPDUCoda.EF_CASH_REGISTER_SetAICertificateToUpdate, 0x00, 0x00, 8);
+                byte[] SendCommand = EFCommunicationUtils.FormatEFCryptoSendRequestWithoutData(0x76, (byte)EFCryptoAPDUCoda.EF_CASH_REGISTER_SetAICertificateToUpdate, 0x00, 0x00, 8);
 
                 var received = EFCommunicationUtils.EFCryptoSendReceive(SendCommand);
                 var decoded = EFCommunicationUtils.DecodeEFCryptoResponset(received);
@@ -2256,8 +2229,7 @@ namespace EFCryptoCommunication
                 EFLogger.log.Info("SMStart_SM_CRT_Update()");
                 EFCommunicationUtils.CheckEFCryptPortIsOpen();
 
-                byte[] SendCommand = new byte[14];
-                SendCommand = EFCommunicationUtils.FormatEFCryptoSendRequestWithoutData(0x76, (byte)EFCryptoAPDUCoda.EF_CASH_REGISTER_SetSMCertificateToUpdate, 0x00, 0x00, 8);
+                byte[] SendCommand = EFCommunicationUtils.FormatEFCryptoSendRequestWithoutData(0x76, (byte)EFCryptoAPDUCoda.EF_CASH_REGISTER_SetSMCertificateToUpdate, 0x00, 0x00, 8);
 
                 var received = EFCommunicationUtils.EFCryptoSendReceive(SendCommand);
                 var decoded = EFCommunicationUtils.DecodeEFCryptoResponset(received);
@@ -2298,10 +2270,9 @@ namespace EFCryptoCommunication
                 EFLogger.log.Info("SMStart_Suspend()");
                 EFCommunicationUtils.CheckEFCryptPortIsOpen();
 
-                byte[] SendCommand = new byte[14];
                 // This sends the same command each time, and the module switches between suspended
                 // and running. Read the status afterwards to learn which state is now in effect.
-                SendCommand = EFCommunicationUtils.FormatEFCryptoSendRequestWithoutData(0x76, (byte)EFCryptoAPDUCoda.EF_CASH_REGISTER_SuspendToggle, 0x00, 0x00, 8);
+                byte[] SendCommand = EFCommunicationUtils.FormatEFCryptoSendRequestWithoutData(0x76, (byte)EFCryptoAPDUCoda.EF_CASH_REGISTER_SuspendToggle, 0x00, 0x00, 8);
 
                 var received = EFCommunicationUtils.EFCryptoSendReceive(SendCommand);
                 var decoded = EFCommunicationUtils.DecodeEFCryptoResponset(received);
@@ -2343,8 +2314,7 @@ namespace EFCryptoCommunication
                 EFCommunicationUtils.CheckEFCryptPortIsOpen();
 
 
-                byte[] SendCommand = new byte[14];
-                SendCommand = EFCommunicationUtils.FormatEFCryptoSendRequestWithoutData(0x76, (byte)EFCryptoAPDUCoda.EF_CASH_REGISTER_Deregister, 0x00, 0x00, 8);
+                byte[] SendCommand = EFCommunicationUtils.FormatEFCryptoSendRequestWithoutData(0x76, (byte)EFCryptoAPDUCoda.EF_CASH_REGISTER_Deregister, 0x00, 0x00, 8);
 
                 var received = EFCommunicationUtils.EFCryptoSendReceive(SendCommand);
                 var decoded = EFCommunicationUtils.DecodeEFCryptoResponset(received);
@@ -2385,8 +2355,7 @@ namespace EFCryptoCommunication
                 EFLogger.log.Info("SMConfirm_AES_Keys()");
                 EFCommunicationUtils.CheckEFCryptPortIsOpen();
 
-                byte[] SendCommand = new byte[14];
-                SendCommand = EFCommunicationUtils.FormatEFCryptoSendRequestWithoutData(0x74, (byte)EFCryptoAPDUCoda.EF_CASH_REGISTER_ConfirmSymmetricKeys, 0x00, 0x00, 8);
+                byte[] SendCommand = EFCommunicationUtils.FormatEFCryptoSendRequestWithoutData(0x74, (byte)EFCryptoAPDUCoda.EF_CASH_REGISTER_ConfirmSymmetricKeys, 0x00, 0x00, 8);
 
                 var received = EFCommunicationUtils.EFCryptoSendReceive(SendCommand);
                 var decoded = EFCommunicationUtils.DecodeEFCryptoResponset(received);
