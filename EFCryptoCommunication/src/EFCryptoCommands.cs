@@ -31,8 +31,6 @@ namespace EFCryptoCommunication
         {
             try
             {
-                int response = 0x90;
-
                 EFLogger.log.Info("EFCryptoGetSAMData()");
                 EFCommunicationUtils.CheckEFCryptPortIsOpen();
 
@@ -43,7 +41,7 @@ namespace EFCryptoCommunication
                 var received = EFCommunicationUtils.EFCryptoSendReceive(SendCommand);
                 var decoded = EFCommunicationUtils.DecodeEFCryptoResponset(received);
 
-                response = EFCommunicationUtils.EFCryptoResponseErrorsCheck(decoded.SW);
+                EFCommunicationUtils.EFCryptoResponseErrorsCheck(decoded.SW);
 
                 SMDataGetResponseO SMData = new SMDataGetResponseO();
 
@@ -111,7 +109,7 @@ namespace EFCryptoCommunication
                 // Certificate IDs are 20 raw bytes, kept undecoded.
                 for (int i = 0; i < 20; i++)
                 {
-                    SMData.RootSmCRT_ID[i] = decoded.LaData[Position + i]; ;
+                    SMData.RootSmCRT_ID[i] = decoded.LaData[Position + i];
                 }
                 Position += 20;
                 Console.WriteLine(BitConverter.ToString(SMData.RootSmCRT_ID));
@@ -140,7 +138,7 @@ namespace EFCryptoCommunication
 
                 for (int i = 0; i < 20; i++)
                 {
-                    SMData.RootDpCRT_ID[i] = decoded.LaData[Position + i]; ;
+                    SMData.RootDpCRT_ID[i] = decoded.LaData[Position + i];
                 }
                 Position += 20;
                 Console.WriteLine(BitConverter.ToString(SMData.RootDpCRT_ID));
@@ -168,7 +166,7 @@ namespace EFCryptoCommunication
 
                 for (int i = 0; i < 20; i++)
                 {
-                    SMData.VmiCRT_ID[i] = decoded.LaData[Position + i]; ;
+                    SMData.VmiCRT_ID[i] = decoded.LaData[Position + i];
                 }
                 Position += 20;
                 Console.WriteLine(BitConverter.ToString(SMData.VmiCRT_ID));
@@ -196,7 +194,7 @@ namespace EFCryptoCommunication
 
                 for (int i = 0; i < 20; i++)
                 {
-                    SMData.AICRT_ID[i] = decoded.LaData[Position + i]; ;
+                    SMData.AICRT_ID[i] = decoded.LaData[Position + i];
                 }
                 Position += 20;
                 Console.WriteLine("AICRT_ID " + BitConverter.ToString(SMData.AICRT_ID));
@@ -223,7 +221,7 @@ namespace EFCryptoCommunication
 
                 for (int i = 0; i < 20; i++)
                 {
-                    SMData.SM_CRT_ID[i] = decoded.LaData[Position + i]; ;
+                    SMData.SM_CRT_ID[i] = decoded.LaData[Position + i];
                 }
                 Position += 20;
                 Console.WriteLine(BitConverter.ToString(SMData.SM_CRT_ID));
@@ -417,8 +415,6 @@ namespace EFCryptoCommunication
         {
             try
             {
-                int response = 0x90;
-
                 EFLogger.log.Info("SMGetLastSignedDocData({0})");
                 EFCommunicationUtils.CheckEFCryptPortIsOpen();
 
@@ -428,7 +424,7 @@ namespace EFCryptoCommunication
                 var received = EFCommunicationUtils.EFCryptoSendReceive(SendCommand);
                 var decoded = EFCommunicationUtils.DecodeEFCryptoResponset(received);
 
-                response = EFCommunicationUtils.EFCryptoResponseErrorsCheck(decoded.SW);
+                EFCommunicationUtils.EFCryptoResponseErrorsCheck(decoded.SW);
 
                 LastAPSignedDocResponseO LastDoc = new LastAPSignedDocResponseO();
 
@@ -508,7 +504,6 @@ namespace EFCryptoCommunication
                     LastDoc.SM_CRT_ID[i] = decoded.LaData[Position + i];
                 }
 
-                var newArray = new BitArray(BitConverter.GetBytes(decoded.Status));
                 LastDoc.errorCode = EFCommunicationUtils.EFCryptoResponseErrorsCheck(decoded.SW);
                 LastDoc.status = new BitArray(BitConverter.GetBytes(decoded.Status));
                 var jsonR = JsonConvert.SerializeObject(LastDoc);
@@ -716,7 +711,6 @@ namespace EFCryptoCommunication
 
                 var received = EFCommunicationUtils.EFCryptoSendReceive(SendCommand);
                 var decoded = EFCommunicationUtils.DecodeEFCryptoResponset(received);
-                var newArray = new BitArray(BitConverter.GetBytes(decoded.Status));
 
                 EFCommunicationUtils.EFCryptoResponseErrorsCheck(decoded.SW);
 
@@ -738,17 +732,11 @@ namespace EFCryptoCommunication
                     Position += 256;
                     for (int i = 0; i < 256; i++)
                     {
-                        settingsToVMI.settingsSignature[i] = (Convert.ToByte(decoded.LaData[Position + i]));
+                        settingsToVMI.settingsSignature[i] = decoded.LaData[Position + i];
                     }
                     Position += 256;
                 }
 
-
-                StringBuilder sb = new StringBuilder();
-                foreach (bool bit in newArray)
-                {
-                    sb.Append(bit ? '1' : '0');
-                }
 
                 settingsToVMI.errorCode = EFCommunicationUtils.EFCryptoResponseErrorsCheck(decoded.SW);
                 settingsToVMI.status = new BitArray(BitConverter.GetBytes(decoded.Status));
@@ -779,8 +767,6 @@ namespace EFCryptoCommunication
         {
             try
             {
-                int response = 0x90;
-
                 EFLogger.log.Info("GetSMTechnicalData()");
                 EFCommunicationUtils.CheckEFCryptPortIsOpen();
 
@@ -791,7 +777,7 @@ namespace EFCryptoCommunication
                 var received = EFCommunicationUtils.EFCryptoSendReceive(SendCommand);
                 var decoded = EFCommunicationUtils.DecodeEFCryptoResponset(received);
 
-                response = EFCommunicationUtils.EFCryptoResponseErrorsCheck(decoded.SW);
+                EFCommunicationUtils.EFCryptoResponseErrorsCheck(decoded.SW);
 
                 SMHardwareDataGetResponseO SMDataTech = new SMHardwareDataGetResponseO();
 
