@@ -1864,35 +1864,35 @@ namespace EFCryptoCommunication
                 var decoded = EFCommunicationUtils.DecodeEFCryptoResponset(received);
                 // The status word comes from BitConverter.GetBytes, which gives bytes in host
                 // order. On little-endian hosts, index 0 is the lowest bit of the lowest byte, so
-                // newArray[n] is bit n of decoded.Status. The mapping below depends on that
+                // statusBits[n] is bit n of decoded.Status. The mapping below depends on that
                 // indexing.
-                var newArray = new BitArray(BitConverter.GetBytes(decoded.Status));
+                var statusBits = new BitArray(BitConverter.GetBytes(decoded.Status));
 
                 EFCryptoAPDUObjects.CryptoModuleStatus Status = new EFCryptoAPDUObjects.CryptoModuleStatus();
 
-                Status.sm_blokuotas = newArray[0];
-                Status.ai_id = newArray[1];
-                Status.Root_DP_CRT = newArray[2];
-                Status.vmi_CRT = newArray[3];
-                Status.Root_SM_CRT = newArray[4];
-                Status.id = newArray[5];
-                Status.ai_CRT = newArray[6];
-                Status.RSA_raktai = newArray[7];
-                Status.sm_CRT = newArray[8];
-                Status.vmi_nustatymai = newArray[9];
-                Status.AES_raktai = newArray[10];
-                Status.neregistruotas = newArray[11];
-                Status.sm_deaktyvuotas = newArray[12];
-                Status.sm_settings_RQ = newArray[13];
-                Status.Privalomas_Z = newArray[14];
-                Status.Pasirasyta_Z = newArray[15];
+                Status.sm_blokuotas = statusBits[0];
+                Status.ai_id = statusBits[1];
+                Status.Root_DP_CRT = statusBits[2];
+                Status.vmi_CRT = statusBits[3];
+                Status.Root_SM_CRT = statusBits[4];
+                Status.id = statusBits[5];
+                Status.ai_CRT = statusBits[6];
+                Status.RSA_raktai = statusBits[7];
+                Status.sm_CRT = statusBits[8];
+                Status.vmi_nustatymai = statusBits[9];
+                Status.AES_raktai = statusBits[10];
+                Status.neregistruotas = statusBits[11];
+                Status.sm_deaktyvuotas = statusBits[12];
+                Status.sm_settings_RQ = statusBits[13];
+                Status.Privalomas_Z = statusBits[14];
+                Status.Pasirasyta_Z = statusBits[15];
 
                 // Bits 31 down to 28 of the status word form a 4-bit number, with bit 31 as its
                 // most significant bit. Four zeros are put in front so the 8-character binary
                 // string parses into a byte. For example, bits 31,30,29,28 = 0,1,0,1 give
                 // "00000101", so AP_status = 5.
-                string Laik_bitas = "0000" + Convert.ToInt32(newArray[31]).ToString() + Convert.ToInt32(newArray[30]).ToString() + Convert.ToInt32(newArray[29]).ToString() + Convert.ToInt32(newArray[28]).ToString();
-                Status.AP_status = Convert.ToByte(Laik_bitas, 2);
+                string apStatusBits = "0000" + Convert.ToInt32(statusBits[31]).ToString() + Convert.ToInt32(statusBits[30]).ToString() + Convert.ToInt32(statusBits[29]).ToString() + Convert.ToInt32(statusBits[28]).ToString();
+                Status.AP_status = Convert.ToByte(apStatusBits, 2);
 
                 Status.errorCode = EFCommunicationUtils.EFCryptoResponseErrorsCheck(decoded.SW);
 
