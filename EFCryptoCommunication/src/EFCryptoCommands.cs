@@ -1815,7 +1815,7 @@ namespace EFCryptoCommunication
 
                 // Only a first reply byte of 0x01 counts as accepted. In that case the new rate is
                 // stored in the settings DB, so later resets reopen at this speed.
-                if (received[0] == 0x01)
+                if (received[0] == EFCommunicationUtils.ACK)
                 {
                     EFCryptoDB.EFCryptoDBLib.efCryptoCOMSettings.EFCryptoCOMBaudRate = speed;
                     EFCryptoDB.EFCryptoDBLib.EFCryptoCOMSettingsDBUpdate(EFCryptoDB.EFCryptoDBLib.efCryptoCOMSettings);
