@@ -918,11 +918,11 @@ namespace EFCryptoCommunication
                 var received = EFCommunicationUtils.EFCryptoSendReceive(SendCommand);
                 var decoded = EFCommunicationUtils.DecodeEFCryptoResponset(received);
 
-                SetSMIDResponseO Obj = new SetSMIDResponseO();
-                Obj.errorCode = EFCommunicationUtils.EFCryptoResponseErrorsCheck(decoded.SW);
-                Obj.status = new BitArray(BitConverter.GetBytes(decoded.Status));
+                SetSMIDResponseO response = new SetSMIDResponseO();
+                response.errorCode = EFCommunicationUtils.EFCryptoResponseErrorsCheck(decoded.SW);
+                response.status = new BitArray(BitConverter.GetBytes(decoded.Status));
 
-                var jsonR = JsonConvert.SerializeObject(Obj);
+                var jsonR = JsonConvert.SerializeObject(response);
                 EFLogger.log.Info("SMSetIDs() RC={0}", jsonR);
                 return jsonR;
 
@@ -952,7 +952,7 @@ namespace EFCryptoCommunication
             try
             {
                 EFLogger.log.Info("SMChangeCompanyCode({0})", requestJson);
-                APChangeCompanyCodeRequestO Obj = JsonConvert.DeserializeObject<APChangeCompanyCodeRequestO>(requestJson);
+                APChangeCompanyCodeRequestO request = JsonConvert.DeserializeObject<APChangeCompanyCodeRequestO>(requestJson);
                 EFCommunicationUtils.CheckEFCryptPortIsOpen();
 
                 // Only the first 8 bytes carry the person code, and the other 12 bytes are sent as
@@ -961,7 +961,7 @@ namespace EFCryptoCommunication
 
                 int position = 0x00;
 
-                byte[] bytespersonCode = BitConverter.GetBytes(Obj.personCode);
+                byte[] bytespersonCode = BitConverter.GetBytes(request.personCode);
                 Array.Reverse(bytespersonCode);
                 Buffer.BlockCopy(bytespersonCode, 0, bytes, position, 8);
                 position += 8;
@@ -1039,11 +1039,11 @@ namespace EFCryptoCommunication
                 var received = EFCommunicationUtils.EFCryptoSendReceive(SendCommand);
                 var decoded = EFCommunicationUtils.DecodeEFCryptoResponset(received);
 
-                ChangePOSDataResponseO Obj = new ChangePOSDataResponseO();
-                Obj.errorCode = EFCommunicationUtils.EFCryptoResponseErrorsCheck(decoded.SW);
-                Obj.status = new BitArray(BitConverter.GetBytes(decoded.Status));
+                ChangePOSDataResponseO response = new ChangePOSDataResponseO();
+                response.errorCode = EFCommunicationUtils.EFCryptoResponseErrorsCheck(decoded.SW);
+                response.status = new BitArray(BitConverter.GetBytes(decoded.Status));
 
-                var jsonR = JsonConvert.SerializeObject(Obj);
+                var jsonR = JsonConvert.SerializeObject(response);
                 EFLogger.log.Info("EFCryptoChangePOSData() RC={0}", jsonR);
                 return jsonR;
 
@@ -1514,7 +1514,7 @@ namespace EFCryptoCommunication
                 var received = EFCommunicationUtils.EFCryptoSendReceive(SendCommand);
                 var decoded = EFCommunicationUtils.DecodeEFCryptoResponset(received);
 
-                ApSignDocumentResponseO Obj = new ApSignDocumentResponseO();
+                ApSignDocumentResponseO response = new ApSignDocumentResponseO();
 
                 int Position = 0x00;
                 // The reply is parsed only when data came back. Otherwise the arrays stay as the
@@ -1526,48 +1526,48 @@ namespace EFCryptoCommunication
                     // (4), and SM_CRT_ID (20).
                     for (int i = 0; i < 256; i++)
                     {
-                        Obj.documentInfoBlockCrypto[i] = decoded.LaData[Position + i];
+                        response.documentInfoBlockCrypto[i] = decoded.LaData[Position + i];
                     }
                     Position += 256;
 
                     for (int i = 0; i < 256; i++)
                     {
-                        Obj.documentSignature[i] = decoded.LaData[Position + i];
+                        response.documentSignature[i] = decoded.LaData[Position + i];
                     }
                     Position += 256;
 
-                    Obj.documentShortSignature = Encoding.UTF8.GetString(decoded.LaData, Position, 16);
+                    response.documentShortSignature = Encoding.UTF8.GetString(decoded.LaData, Position, 16);
                     Position += 16;
 
-                    Obj.documentCode = Encoding.UTF8.GetString(decoded.LaData, Position, 16);
+                    response.documentCode = Encoding.UTF8.GetString(decoded.LaData, Position, 16);
                     Position += 16;
 
-                    Obj.date_Time = EFUtilities.EFUtilities.ReverseBytes(BitConverter.ToUInt32(decoded.LaData, Position));
+                    response.date_Time = EFUtilities.EFUtilities.ReverseBytes(BitConverter.ToUInt32(decoded.LaData, Position));
                     Position += 4;
-                    Obj.timeZone = EFUtilities.EFUtilities.ReverseBytes(BitConverter.ToUInt16(decoded.LaData, Position));
+                    response.timeZone = EFUtilities.EFUtilities.ReverseBytes(BitConverter.ToUInt16(decoded.LaData, Position));
                     Position += 2;
 
-                    Obj.Liko_KV_sk = EFUtilities.EFUtilities.ReverseBytes(BitConverter.ToUInt32(decoded.LaData, Position));
+                    response.Liko_KV_sk = EFUtilities.EFUtilities.ReverseBytes(BitConverter.ToUInt32(decoded.LaData, Position));
                     Position += 4;
 
-                    Obj.Liko_Z_sk = EFUtilities.EFUtilities.ReverseBytes(BitConverter.ToUInt32(decoded.LaData, Position));
+                    response.Liko_Z_sk = EFUtilities.EFUtilities.ReverseBytes(BitConverter.ToUInt32(decoded.LaData, Position));
                     Position += 4;
 
 
 
-                    Obj.Liko_NF_sk = EFUtilities.EFUtilities.ReverseBytes(BitConverter.ToUInt32(decoded.LaData, Position));
+                    response.Liko_NF_sk = EFUtilities.EFUtilities.ReverseBytes(BitConverter.ToUInt32(decoded.LaData, Position));
                     Position += 4;
 
                     for (int i = 0; i < 20; i++)
                     {
-                        Obj.SM_CRT_ID[i] = decoded.LaData[Position + i];
+                        response.SM_CRT_ID[i] = decoded.LaData[Position + i];
                     }
 
                 }
-                Obj.errorCode = EFCommunicationUtils.EFCryptoResponseErrorsCheck(decoded.SW);
-                Obj.status = new BitArray(BitConverter.GetBytes(decoded.Status));
+                response.errorCode = EFCommunicationUtils.EFCryptoResponseErrorsCheck(decoded.SW);
+                response.status = new BitArray(BitConverter.GetBytes(decoded.Status));
 
-                var jsonR = JsonConvert.SerializeObject(Obj);
+                var jsonR = JsonConvert.SerializeObject(response);
                 EFLogger.log.Info("SMSignDoc() RC={0}", jsonR);
                 return jsonR;
 
@@ -1634,11 +1634,11 @@ namespace EFCryptoCommunication
                 var received = EFCommunicationUtils.EFCryptoSendReceive(SendCommand);
                 var decoded = EFCommunicationUtils.DecodeEFCryptoResponset(received);
 
-                VMICrytpoToSMSendResponseO Obj = new VMICrytpoToSMSendResponseO();
-                Obj.errorCode = EFCommunicationUtils.EFCryptoResponseErrorsCheck(decoded.SW);
-                Obj.status = new BitArray(BitConverter.GetBytes(decoded.Status));
+                VMICrytpoToSMSendResponseO response = new VMICrytpoToSMSendResponseO();
+                response.errorCode = EFCommunicationUtils.EFCryptoResponseErrorsCheck(decoded.SW);
+                response.status = new BitArray(BitConverter.GetBytes(decoded.Status));
 
-                var jsonR = JsonConvert.SerializeObject(Obj);
+                var jsonR = JsonConvert.SerializeObject(response);
                 EFLogger.log.Info("SMSendCryptoFromVMI() RC={0}", jsonR);
                 return jsonR;
 
@@ -1688,11 +1688,11 @@ namespace EFCryptoCommunication
                 var received = EFCommunicationUtils.EFCryptoSendReceive(SendCommand);
                 var decoded = EFCommunicationUtils.DecodeEFCryptoResponset(received);
 
-                SetSMIDResponseO Obj = new SetSMIDResponseO();
-                Obj.errorCode = EFCommunicationUtils.EFCryptoResponseErrorsCheck(decoded.SW);
-                Obj.status = new BitArray(BitConverter.GetBytes(decoded.Status));
+                SetSMIDResponseO response = new SetSMIDResponseO();
+                response.errorCode = EFCommunicationUtils.EFCryptoResponseErrorsCheck(decoded.SW);
+                response.status = new BitArray(BitConverter.GetBytes(decoded.Status));
 
-                var jsonR = JsonConvert.SerializeObject(Obj);
+                var jsonR = JsonConvert.SerializeObject(response);
                 EFLogger.log.Info("SMSetHardwareSoftware() RC={0}", jsonR);
                 return jsonR;
 
@@ -1931,11 +1931,11 @@ namespace EFCryptoCommunication
                 var received = EFCommunicationUtils.EFCryptoSendReceive(SendCommand);
                 var decoded = EFCommunicationUtils.DecodeEFCryptoResponset(received);
 
-                SMGenerateRSAKeysResponseO Obj = new SMGenerateRSAKeysResponseO();
-                Obj.errorCode = EFCommunicationUtils.EFCryptoResponseErrorsCheck(decoded.SW);
-                Obj.status = new BitArray(BitConverter.GetBytes(decoded.Status));
+                SMGenerateRSAKeysResponseO response = new SMGenerateRSAKeysResponseO();
+                response.errorCode = EFCommunicationUtils.EFCryptoResponseErrorsCheck(decoded.SW);
+                response.status = new BitArray(BitConverter.GetBytes(decoded.Status));
 
-                var jsonR = JsonConvert.SerializeObject(Obj);
+                var jsonR = JsonConvert.SerializeObject(response);
                 EFLogger.log.Info("SMGenerateRSAKeys() RC={0}", jsonR);
 
                 return jsonR;
@@ -1992,7 +1992,7 @@ namespace EFCryptoCommunication
                 var decoded = EFCommunicationUtils.DecodeEFCryptoResponset(received);
                 EFCommunicationUtils.EFCryptoResponseErrorsCheck(decoded.SW);
 
-                SMGenerateAESKeysResponseO Obj = new SMGenerateAESKeysResponseO();
+                SMGenerateAESKeysResponseO response = new SMGenerateAESKeysResponseO();
                 int Position = 0x00;
 
                 // The reply holds four consecutive 256-byte blocks: receipt key, its signature,
@@ -2000,33 +2000,33 @@ namespace EFCryptoCommunication
                 // elements.
                 for (int i = 0; i < 256; i++)
                 {
-                    Obj.symmetricKeyReceiptDocuments[i] = decoded.LaData[Position + i];
+                    response.symmetricKeyReceiptDocuments[i] = decoded.LaData[Position + i];
                 }
 
                 Position += 256;
                 for (int i = 0; i < 256; i++)
                 {
-                    Obj.symmetricKeyReceiptDocumentsSignature[i] = decoded.LaData[Position + i];
+                    response.symmetricKeyReceiptDocumentsSignature[i] = decoded.LaData[Position + i];
                 }
 
                 Position += 256;
                 for (int i = 0; i < 256; i++)
                 {
-                    Obj.symmetricKeyFiscalPreOrderDocument[i] = decoded.LaData[Position + i];
+                    response.symmetricKeyFiscalPreOrderDocument[i] = decoded.LaData[Position + i];
                 }
 
                 Position += 256;
                 for (int i = 0; i < 256; i++)
                 {
-                    Obj.symmetricKeyFiscalPreOrderDocumentSignature[i] = decoded.LaData[Position + i];
+                    response.symmetricKeyFiscalPreOrderDocumentSignature[i] = decoded.LaData[Position + i];
                 }
                 Position += 256;
 
-                Obj.errorCode = EFCommunicationUtils.EFCryptoResponseErrorsCheck(decoded.SW);
-                Obj.status = new BitArray(BitConverter.GetBytes(decoded.Status));
+                response.errorCode = EFCommunicationUtils.EFCryptoResponseErrorsCheck(decoded.SW);
+                response.status = new BitArray(BitConverter.GetBytes(decoded.Status));
 
 
-                var jsonR = JsonConvert.SerializeObject(Obj);
+                var jsonR = JsonConvert.SerializeObject(response);
                 EFLogger.log.Info("SMGenerateAESKeys() RC={0}", jsonR);
 
                 return jsonR;
