@@ -43,13 +43,13 @@ namespace EFCryptoDB
                     sqlCommand.ExecuteNonQuery();
                     // Defaults come from the model class, so a new install gets timeout 10000,
                     // baud rate 9600 and port 1.
-                    EFCryptoCOMSettingsDBM.EFCryptoCOMSettings iTestingMCSettings = new EFCryptoCOMSettingsDBM.EFCryptoCOMSettings();
+                    EFCryptoCOMSettingsDBM.EFCryptoCOMSettings defaultSettings = new EFCryptoCOMSettingsDBM.EFCryptoCOMSettings();
                     sqlQuery = @"INSERT INTO EFCryptoCOMSettings (EFCryptoCOMTimeout, EFCryptoCOMBaudRate, EFCryptoCOMPort)  
                                                           VALUES(@EFCryptoCOMTimeout, @EFCryptoCOMBaudRate, @EFCryptoCOMPort)";
                     sqlCommand = new SQLiteCommand(sqlQuery, CCDBBaseConnection);
-                    sqlCommand.Parameters.AddWithValue("@EFCryptoCOMTimeout", iTestingMCSettings.EFCryptoCOMTimeout);
-                    sqlCommand.Parameters.AddWithValue("@EFCryptoCOMBaudRate", iTestingMCSettings.EFCryptoCOMBaudRate);
-                    sqlCommand.Parameters.AddWithValue("@EFCryptoCOMPort", iTestingMCSettings.EFCryptoCOMPort);
+                    sqlCommand.Parameters.AddWithValue("@EFCryptoCOMTimeout", defaultSettings.EFCryptoCOMTimeout);
+                    sqlCommand.Parameters.AddWithValue("@EFCryptoCOMBaudRate", defaultSettings.EFCryptoCOMBaudRate);
+                    sqlCommand.Parameters.AddWithValue("@EFCryptoCOMPort", defaultSettings.EFCryptoCOMPort);
                     sqlCommand.ExecuteNonQuery();
                     CCDBBaseConnection.Close();
                 }
@@ -60,7 +60,6 @@ namespace EFCryptoDB
                     sqlQuery = "CREATE TABLE IF NOT EXISTS EFTransportSettings(EFTransportKey TEXT, EFTransportPort INT)";
                     sqlCommand = new SQLiteCommand(sqlQuery, CCDBTransportConnection);
                     sqlCommand.ExecuteNonQuery();
-                    EFCryptoCOMSettingsDBM.EFTransportSettings iTesting = new EFCryptoCOMSettingsDBM.EFTransportSettings();
                     sqlQuery = @"INSERT INTO EFTransportSettings (EFTransportKey, EFTransportPort)  
                                                           VALUES(@EFTransportKey, @EFTransportPort)";
                     sqlCommand = new SQLiteCommand(sqlQuery, CCDBTransportConnection);
