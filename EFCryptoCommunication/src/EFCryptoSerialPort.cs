@@ -84,8 +84,8 @@ namespace EFCryptoCommunication
         /// </summary>
         public void Open()
         {
-            bool portNameInClosedPortNames = SerialPort.GetPortNames().Any(x => x == PortName.ToString());
-            if (!portNameInClosedPortNames)
+            bool portNameFound = SerialPort.GetPortNames().Any(x => x == PortName);
+            if (!portNameFound)
                 throw new EFCryptoException(770, "EFCrypto device serial port not found");
             try
             {
