@@ -71,8 +71,6 @@ namespace zalriFen
         {
             Console.WriteLine("START");
 
-            string s = string.Empty;
-
             Console.WriteLine("END");
             // Keeps the console window open until Enter is pressed.
             Console.ReadLine();
