@@ -1795,12 +1795,12 @@ namespace EFCryptoCommunication
                 EFLogger.log.Info("SMChangeSpeed()");
                 EFCommunicationUtils.CheckEFCryptPortIsOpen();
 
-                byte[] BaudRate = BitConverter.GetBytes(speed);
+                byte[] speedBytes = BitConverter.GetBytes(speed);
                 // The frame starts with 0x44 0x03 0x02, followed by the speed in big-endian order.
                 // BitConverter gives the bytes little-endian, so index 1 is the high byte. For
                 // example, 9600 = 0x2580 is sent as 25 80. Because the parameter is a ushort,
                 // speeds above 65535 can't be sent.
-                byte[] SendCommand = { 0x44, 0x03, 0x02, BaudRate[1], BaudRate[0] };
+                byte[] SendCommand = { 0x44, 0x03, 0x02, speedBytes[1], speedBytes[0] };
 
                 // The local port is switched to the new speed before the command is sent. The
                 // module's reply is therefore read at the new rate.
