@@ -577,12 +577,12 @@ namespace Resto.Front.Api.TalnotixDriverPlugin.TalnotixCashRegister
         }
 
         
-        private void ProceedBillChequeSales(BillTask сhequeTask)
+        private void ProceedBillChequeSales(BillTask billTask)
         {
             _log.StartMethod();
             // Groups sales by guest name. Sales of one guest are printed together even if they are
             // interleaved in the task.
-            var saleGroups = сhequeTask.Sales.GroupBy(cs => cs.GuestName ?? string.Empty).Select(g => new {GuestName = g.Key, ChequeSales = g.ToList()});
+            var saleGroups = billTask.Sales.GroupBy(cs => cs.GuestName ?? string.Empty).Select(g => new {GuestName = g.Key, ChequeSales = g.ToList()});
             var isPaymentChequeForGuests = saleGroups.Count() > MoreThanOneCustomer;
             if (isPaymentChequeForGuests)
             {
@@ -593,7 +593,7 @@ namespace Resto.Front.Api.TalnotixDriverPlugin.TalnotixCashRegister
                 if (isPaymentChequeForGuests) PrintComment(saleGroup.GuestName);
                 // Sales without a guest name form one group under the empty name, which filters
                 // them alone.
-                ProceedSales(сhequeTask, saleGroup.GuestName);
+                ProceedSales(billTask, saleGroup.GuestName);
                 if (isPaymentChequeForGuests)
                 {
                     PrintComment($@"{Resource.TotalPayment} {saleGroup.GuestName}: {saleGroup.ChequeSales.Sum(x => x.Sum)}");
@@ -769,7 +769,7 @@ namespace Resto.Front.Api.TalnotixDriverPlugin.TalnotixCashRegister
         {
             _log.StartMethod();
             var CRInfo = PluginContext.Operations.GetCashRegisterInfoById(DeviceId);
-            var map = ExtractSurDiscNames(chequeTask);
+            var discountNames = ExtractSurDiscNames(chequeTask);
             foreach (var sale in GetSales(chequeTask, filterByGuestName))
             {
                 var product = PluginContext.Operations.GetProductById(sale.ProductId);
@@ -782,14 +782,14 @@ namespace Resto.Front.Api.TalnotixDriverPlugin.TalnotixCashRegister
                 // The item discount line and the discount name are printed only when the sale has
                 // a discount name entry and a non-zero DiscountSum. The amount is sent negated,
                 // for example DiscountSum 3 becomes -3.
-                if (map.TryGetValue(sale.GetHashCode(), out var disc))
+                if (discountNames.TryGetValue(sale.GetHashCode(), out var discountName))
                 {
                     var discSum = sale.DiscountSum ?? 0M;
                     if (discSum != decimal.Zero)
                     {
                         ExternalCommandLauncher.DiscountAdditionForItem(TalnotixTypes.DAType.Absolute,
                             (double) (-sale.DiscountSum ?? 0M));
-                        PrintComment(disc);
+                        PrintComment(discountName);
                     }
                 }
             }
@@ -1090,8 +1090,8 @@ namespace Resto.Front.Api.TalnotixDriverPlugin.TalnotixCashRegister
             {
                 return;
             }
-            var fullFill = chequeTask.PrepaymentIds?.Count != 0;
-            if (order != null && order.ResultSum > 0 && order.Payments.All(p => p.IsPrepay || p.IsFiscalizedExternally) && !fullFill)
+            var hasPrepaymentIds = chequeTask.PrepaymentIds?.Count != 0;
+            if (order != null && order.ResultSum > 0 && order.Payments.All(p => p.IsPrepay || p.IsFiscalizedExternally) && !hasPrepaymentIds)
             {
                 var errorText = Resource.ResourceManager.GetString("FullPrepaymentError", CultureInfo.CurrentCulture);
                 _log.DebugError(errorText);
@@ -1433,16 +1433,16 @@ namespace Resto.Front.Api.TalnotixDriverPlugin.TalnotixCashRegister
                 BeginNonFiscalOperation();
                 // Splitting on both \n and \r yields empty entries for CRLF, which are skipped.
                 var lines = task.Document.Markup.ToString().Split(new[] { '\n', '\r' });
-                var r1 = new Regex(@"<\/?[\w\d\s:]*\/?>");//обрезает теги \ дает пустую строку
+                var tagPattern = new Regex(@"<\/?[\w\d\s:]*\/?>");//обрезает теги \ дает пустую строку
                 // Matches a line that starts with a tag having up to three word-valued attributes,
                 // optionally closed by the same tag. The group "line" is the inner text. Lines
-                // that do not match have all tags stripped by r1.
-                var r2 = new Regex(@"^<(?<tag>\w+)(?:\s*(?<attribute1>\w+)=""(?<attributeValue1>\w*)"")?(?:\s*(?<attribute2>\w+)=""(?<attributeValue2>\w*)"")?(?:\s*(?<attribute3>\w+)=""(?<attributeValue3>\w*)"")?\s*/?>(?<line>.*?)(?:</\k<tag>>)?$");
+                // that do not match have all tags stripped by tagPattern.
+                var taggedLinePattern = new Regex(@"^<(?<tag>\w+)(?:\s*(?<attribute1>\w+)=""(?<attributeValue1>\w*)"")?(?:\s*(?<attribute2>\w+)=""(?<attributeValue2>\w*)"")?(?:\s*(?<attribute3>\w+)=""(?<attributeValue3>\w*)"")?\s*/?>(?<line>.*?)(?:</\k<tag>>)?$");
                 foreach (var line in lines)
                 {
                     if (string.IsNullOrEmpty(line)) continue;
                     var attributes = new Dictionary<string, string>(3);
-                    var matcher = r2.Match(line);
+                    var matcher = taggedLinePattern.Match(line);
                     if (matcher.Success)
                     {
                         if (matcher.Groups["attribute1"].Success) attributes.Add(matcher.Groups["attribute1"].Value, matcher.Groups["attributeValue1"].Value);
@@ -1487,7 +1487,7 @@ namespace Resto.Front.Api.TalnotixDriverPlugin.TalnotixCashRegister
                     }
                     else
                     {
-                        ExternalCommandLauncher.PrintNonFiscalLine(r1.Replace(line, string.Empty));
+                        ExternalCommandLauncher.PrintNonFiscalLine(tagPattern.Replace(line, string.Empty));
                     }
                 }
 
