@@ -828,7 +828,7 @@ namespace Resto.Front.Api.TalnotixDriverPlugin.TalnotixCashRegister
         {
             // True for a ChequeTask whose PrepaymentIds is non-empty or null, because null makes
             // Count != 0 true.
-            return  chequeTask is ChequeTask task && (chequeTask is ChequeTask && task.PrepaymentIds?.Count != 0);
+            return chequeTask is ChequeTask task && task.PrepaymentIds?.Count != 0;
         }
 
         private bool IsPrepaymentTransferType(BillTask chequeTask)
@@ -856,7 +856,6 @@ namespace Resto.Front.Api.TalnotixDriverPlugin.TalnotixCashRegister
             var result = GetCashRegisterData();
             if (order != null)
             {
-                var orderId = order.Id;
                 PluginContext.Operations.AddOrUpdateCustomData($"{DocumentNumberKey}_{order.Id}", result.DocumentNumber.ToString());
             }
             _log.FinishMethod();
@@ -915,7 +914,6 @@ namespace Resto.Front.Api.TalnotixDriverPlugin.TalnotixCashRegister
             var cashRegisterResult = GetCashRegisterData().UpdateChequeVatTotalizers(chequeTask.Sales);
             if (order != null)
             {
-                var orderId = order.Id;
                 PluginContext.Operations.AddOrUpdateCustomData($"{DocumentNumberKey}_{order.Id}", cashRegisterResult.DocumentNumber.ToString());    
             }
             _log.FinishMethod();
@@ -1160,8 +1158,7 @@ namespace Resto.Front.Api.TalnotixDriverPlugin.TalnotixCashRegister
                 var order = OrderHelpers.GetOrder(chequeTask.OrderId, Helpers.PartialRefundHelper.PastOrderId);
                 if (order != null)
                 {
-                    var pastOrderId = order.StornedOrderId;
-                    documentNum = PluginContext.Operations.TryGetCustomData($"{DocumentNumberKey}_{pastOrderId}");
+                    documentNum = PluginContext.Operations.TryGetCustomData($"{DocumentNumberKey}_{order.StornedOrderId}");
                 }
             }
             if (documentNum == null)
@@ -1472,9 +1469,6 @@ namespace Resto.Front.Api.TalnotixDriverPlugin.TalnotixCashRegister
                                 ExternalCommandLauncher.PrintNonFiscalLine(text);
                                 break;
                             case "logo":
-                                var logoData = text;
-                                if (!attributes.TryGetValue("data", out logoData))
-                                    logoData = text;
                                 ExternalCommandLauncher.PrintNonFiscalLine(text);
                                 break;
                             case "f0":
