@@ -13,6 +13,7 @@ using Resto.Front.Api.Devices;
 using Resto.Front.Api.TalnotixFiscalDriverPlugin;
 using Resto.Front.Api.TalnotixFiscalDriverPlugin.Helpers;
 using Resto.Front.Api.TalnotixFiscalDriverPlugin.Models;
+using Resto.Front.Api.TalnotixDriverPlugin.Windows.View;
 using Resto.Front.Api.DravoRia;
 using Resto.Front.Api.DravoRia.Extensions;
 using Resto.Front.Api.DravoRia.Helpers;
@@ -428,13 +429,13 @@ namespace Resto.Front.Api.TalnotixDriverPlugin.TalnotixCashRegister
 		{
 			switch (dataForReport.Item1)
 			{
-				case 0:
+				case (int)WindowUsers.TypeReport.ByDateFyll:
 					ExternalCommandLauncher.PrintPeriodicReport(dataForReport.Item2, dataForReport.Item3);
 					return;
-				case 1:
+				case (int)WindowUsers.TypeReport.SumPeriodicReport:
 					ExternalCommandLauncher.PrintSumPeriodicReport(dataForReport.Item2, dataForReport.Item3);
 					return;
-				case 2:
+				case (int)WindowUsers.TypeReport.ByZReportNumberFyll:
 					// Throws if the number does not parse, for example "12a". A valid number such
 					// as "15" prints the range 15..15.
 					if (int.TryParse(dataForReport.Item2, out var documentNumber))
@@ -443,7 +444,7 @@ namespace Resto.Front.Api.TalnotixDriverPlugin.TalnotixCashRegister
 						return;
 					}
 					throw new ArgumentException(Resource.ResourceManager.GetString("CantParseDocNum", CultureInfo.CurrentCulture));
-				case 3:
+				case (int)WindowUsers.TypeReport.SumPeriodicReportByNumber:
 					if (int.TryParse(dataForReport.Item2, out var fromNumber) && int.TryParse(dataForReport.Item3, out var toNumber))
 					{
 						ExternalCommandLauncher.PrintSumPeriodicReportByNumber(fromNumber, toNumber);
