@@ -84,7 +84,7 @@ namespace Resto.Front.Api.TalnotixDriverPlugin.Windows.View
         private void ReportTypeComboBox_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
             // int.Parse throws if the selection is cleared, since Uid is then null.
-            int selectedIndex = int.Parse((ReportTypeComboBox.SelectedItem as ComboBoxItem)?.Uid);
+            int selectedReportType = int.Parse((ReportTypeComboBox.SelectedItem as ComboBoxItem)?.Uid);
 
             ReportSettingsPanels.ForEach(panel => panel.Visibility = Visibility.Collapsed);
 
@@ -92,7 +92,7 @@ namespace Resto.Front.Api.TalnotixDriverPlugin.Windows.View
             // filled.
             ReportButton.IsEnabled = false;
 
-            switch (selectedIndex)
+            switch (selectedReportType)
             {
                 case (int)TypeReport.ByDateFyll:
                 case (int)TypeReport.SumPeriodicReport:
