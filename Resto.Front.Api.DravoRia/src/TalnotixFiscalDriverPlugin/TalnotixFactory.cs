@@ -76,7 +76,7 @@ namespace Resto.Front.Api.TalnotixFiscalDriverPlugin
 
             // Every public static field of TalnotixSettings becomes an item in Settings; such a
             // field must hold a DeviceSetting, or the cast throws here.
-            var settings = new CashRegisterSettings
+            return new CashRegisterSettings
             {
 
                 //Отдельно обозначенные поля
@@ -118,8 +118,6 @@ namespace Resto.Front.Api.TalnotixFiscalDriverPlugin
                 // Брендуем налоги, полученные с СВ
                 FiscalRegisterTaxItems = DefaultTaxes
             };
-
-            return settings;
         }
 
         private List<FiscalRegisterPaymentType> GetPaymentTypes()
