@@ -1294,7 +1294,7 @@ namespace Resto.Front.Api.TalnotixDriverPlugin.TalnotixCashRegister
         public QueryInfoResult GetQueryInfo()
         {
             PluginContext.Log.InfoFormat("Device: '{0} ({1})'. Get query info.", DeviceName, deviceId);
-            var result = new QueryInfoResult
+            return new QueryInfoResult
             {
                  SupportedCommands = new List<SupportedCommand>
                  {
@@ -1303,7 +1303,6 @@ namespace Resto.Front.Api.TalnotixDriverPlugin.TalnotixCashRegister
                  },
                  CapQueryElectronicJournalByLastSession = false
             };
-            return result;
         }
 
         #endregion
