@@ -122,13 +122,13 @@ namespace Resto.Front.Api.TalnotixDriverPlugin.TalnotixCashRegister
 		}
         #endregion
 
-        #region IsStateIdle
+        #region CheckStateIdle
 
         /// <summary>
         /// Throws unless the printer reports IDLE or ZIDLE. Pay-in and pay-out call it so that a
         /// cash movement is never sent while a receipt is still open.
         /// </summary>
-        private void IsStateIdle()
+        private void CheckStateIdle()
 	    {
 	        switch (ExternalCommandLauncher.GetFiscalState())
 	        {
@@ -486,7 +486,7 @@ namespace Resto.Front.Api.TalnotixDriverPlugin.TalnotixCashRegister
         {
             _log.StartMethod();
             CheckStarted();
-            IsStateIdle();
+            CheckStateIdle();
             // The decimal sum is converted to double for the printer call.
             ExternalCommandLauncher.PayIn(Convert.ToDouble(task.Sum));
             _log.FinishMethod("task.Sum", task.Sum);
@@ -500,7 +500,7 @@ namespace Resto.Front.Api.TalnotixDriverPlugin.TalnotixCashRegister
         {
             _log.StartMethod();
             CheckStarted();
-            IsStateIdle();
+            CheckStateIdle();
             ExternalCommandLauncher.PayOut(Convert.ToDouble(task.Sum));
             _log.FinishMethod("task.Sum", task.Sum);    
             return GetCashRegisterData();
@@ -894,10 +894,10 @@ namespace Resto.Front.Api.TalnotixDriverPlugin.TalnotixCashRegister
             var tableOrderComment = GetTableOrderComment(chequeTask);
             PrintComment(tableOrderComment);
             if (chequeTask.TextBeforeCheque?.Markup != null) PrintComment(chequeTask.TextBeforeCheque.Markup);
-            PrintFiscalCheque(chequeTask, TalnotixTypes.FormatDocumentType.Header);
+            PrintChequeSection(chequeTask, TalnotixTypes.FormatDocumentType.Header);
 
             ProceedSales(chequeTask, null);
-            PrintFiscalCheque(chequeTask, TalnotixTypes.FormatDocumentType.Footer);
+            PrintChequeSection(chequeTask, TalnotixTypes.FormatDocumentType.Footer);
             PrintFiscalFooter(chequeTask);
             PrintCustomData(order);
             LinkPreReceipts(order);
@@ -923,7 +923,7 @@ namespace Resto.Front.Api.TalnotixDriverPlugin.TalnotixCashRegister
 
 	    /// <summary>
 	    /// Prints the TextAfterCheque elements other than the section elements, which
-	    /// PrintFiscalCheque handles by name.
+	    /// PrintChequeSection handles by name.
 	    /// </summary>
 	    private void PrintFiscalFooter(ChequeTask chequeTask)
 	    {
@@ -938,7 +938,7 @@ namespace Resto.Front.Api.TalnotixDriverPlugin.TalnotixCashRegister
 	    #endregion
 
 
-        private void PrintFiscalCheque(ChequeTask chequeTask, TalnotixTypes.FormatDocumentType documentType)
+        private void PrintChequeSection(ChequeTask chequeTask, TalnotixTypes.FormatDocumentType documentType)
 	    {
             _log.StartMethod();
             
@@ -1018,9 +1018,9 @@ namespace Resto.Front.Api.TalnotixDriverPlugin.TalnotixCashRegister
             var tableOrderComment = GetTableOrderComment(chequeTask);
             PrintComment(tableOrderComment);
             if (chequeTask.TextBeforeCheque?.Markup != null) PrintComment(chequeTask.TextBeforeCheque.Markup);
-            PrintFiscalCheque(chequeTask, TalnotixTypes.FormatDocumentType.Header);
+            PrintChequeSection(chequeTask, TalnotixTypes.FormatDocumentType.Header);
             SetPrepayment(chequeTask);
-            PrintFiscalCheque(chequeTask, TalnotixTypes.FormatDocumentType.Footer);
+            PrintChequeSection(chequeTask, TalnotixTypes.FormatDocumentType.Footer);
             LinkPreReceipts(order);
             if(order!=null)
 	            if (order.ParentOrderId != null)
@@ -1119,9 +1119,9 @@ namespace Resto.Front.Api.TalnotixDriverPlugin.TalnotixCashRegister
             var tableOrderComment = GetTableOrderComment(chequeTask);
             PrintComment(tableOrderComment);
             if (chequeTask.TextBeforeCheque?.Markup != null) PrintComment(chequeTask.TextBeforeCheque.Markup);
-            PrintFiscalCheque(chequeTask, TalnotixTypes.FormatDocumentType.Header);
+            PrintChequeSection(chequeTask, TalnotixTypes.FormatDocumentType.Header);
             ProceedSales(chequeTask);
-            PrintFiscalCheque(chequeTask, TalnotixTypes.FormatDocumentType.Footer);
+            PrintChequeSection(chequeTask, TalnotixTypes.FormatDocumentType.Footer);
             var creditPayments = GetCreditPayments(chequeTask);
             PrintCustomData(order);
             DoDiscountForReceipt(chequeTask.Sales);
