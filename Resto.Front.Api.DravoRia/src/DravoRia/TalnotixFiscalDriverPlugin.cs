@@ -38,7 +38,7 @@ namespace Resto.Front.Api.DravoRia
             LibraryUpdaterFromMelnovia.Update();
 
             // Load localization resources in constructor
-            ReinitializeCultureSubscribe();
+            ReinitializeCulture();
             ExternalCommandLauncher.Start();
 
             subscriptions = new List<IDisposable>();
@@ -56,12 +56,11 @@ namespace Resto.Front.Api.DravoRia
                 //Регистрируем процессор для обработки чеков(ВЫВОД ИНФОРМАЦИИ НА ПИРИФЕРИЙНЫЕ УСТРОЙСТВА (КАССА,ПТК)
                 subscriptions.Add(PluginContext.Operations.RegisterChequeTaskProcessor(talnotixTaskProcessor));
                 // Host culture changes are applied again to this plugin's threads.
-                subscriptions.Add(PluginContext.Notifications.CurrentCultureChanged.Subscribe(xc => ReinitializeCultureSubscribe(xc.Item1, xc.Item2)));
+                subscriptions.Add(PluginContext.Notifications.CurrentCultureChanged.Subscribe(cultures => ReinitializeCulture(cultures.Item1, cultures.Item2)));
             
                 //Информация о окне которое мы сейчас отображаем
                 subscriptions.Add(PluginContext.Notifications.ScreenChanged
                     .OfType<IScreen>()
-                    .Select(x => x)
                     .Subscribe(CurrentScreenInfo.OnScreenChanged));
 
                 //Слушаем на события в RMS
@@ -128,7 +127,7 @@ namespace Resto.Front.Api.DravoRia
         /// </summary>
         /// <param name="culture">Культура (например, "ru-RU")</param>
         /// <param name="uiCulture">Культура (например, "ru-RU")</param>
-        private void ReinitializeCultureSubscribe(CultureInfo culture = null, CultureInfo uiCulture = null)
+        private void ReinitializeCulture(CultureInfo culture = null, CultureInfo uiCulture = null)
         {
             // Both values are null only on the call from the constructor, and then the host
             // terminal settings are used.
